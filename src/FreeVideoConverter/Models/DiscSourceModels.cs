@@ -1,0 +1,8 @@
+namespace FreeVideoConverter.Services;
+
+public sealed record DiscTitlePreparationProgress(
+    double Percent,
+    int TitleNumber,
+    int TitleCount,
+    string Stage,
+    string CurrentFile);
