@@ -76,4 +76,24 @@ namespace FreeVideoConverter.Models
             return new ReadOnlyCollection<DiscSourceQueueItem>(result);
         }
     }
+
+    public enum DiscSourceKind { DvdVideo, BluRay }
+
+    public enum DiscSourceProtectionState { NotDetected, Detected }
+
+    public enum DiscSourceTrackKind { Video, Audio, Subtitle }
+
+    public enum DiscSourceErrorCode
+    {
+        SourceNotFound,
+        UnsupportedLayout,
+        MixedLayouts,
+        UnsafePath,
+        MissingControlFile,
+        InvalidControlFile,
+        MissingMedia,
+        NoTitles,
+        ProtectedSource,
+        SelectionInvalid
+    }
 }

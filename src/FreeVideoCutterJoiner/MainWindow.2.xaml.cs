@@ -266,7 +266,7 @@ public partial class MainWindow : Window
                 DetailStatusText.Text = result.Success
                     ? (lossless.Compatible && settings.JoinStrategy != JoinStrategy.Encode
                         ? T("Created {0} with lossless stream copy.", System.IO.Path.GetFileName(result.OutputPath))
-                        : settings.JoinStrategy == JoinStrategy.Automatic
+                        : settings.JoinStrategy == JoinStrategy.Auto
                             ? T("Created {0} with encoded fallback: {1}", System.IO.Path.GetFileName(result.OutputPath), lossless.Reason)
                             : T("Created {0} with encoded joining.", System.IO.Path.GetFileName(result.OutputPath)))
                     : result.Error ?? T("Open diagnostics for details.");

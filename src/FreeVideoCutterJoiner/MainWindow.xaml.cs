@@ -124,12 +124,12 @@ public partial class MainWindow : Window
         MetadataCheck.IsChecked = options.PreserveMetadata;
         TracksCheck.IsChecked = options.PreserveAllTracks;
         SelectComboByContent(HdrCombo, options.HdrHandling, 0);
-        _rateMode = Enum.TryParse<EncodingRateMode>(options.RateMode, out var mode) ? mode : EncodingRateMode.Constant;
+        _rateMode = Enum.TryParse<EncodingRateMode>(options.RateMode, out var mode) ? mode : EncodingRateMode.Quality;
         _videoBitrateKbps = Math.Clamp(options.VideoBitrateKbps, 100, 200000);
         _targetSizeMb = Math.Clamp(options.TargetSizeMb, 1, 1000000);
         _twoPass = options.TwoPass;
         _joinStrategy = Enum.TryParse<JoinStrategy>(options.JoinStrategy, out var strategy)
-            ? strategy : JoinStrategy.Reencode;
+            ? strategy : JoinStrategy.Encode;
         _joinMode = string.IsNullOrWhiteSpace(options.Mode)
             ? options.JoinFiles
             : string.Equals(options.Mode, "join", StringComparison.OrdinalIgnoreCase);

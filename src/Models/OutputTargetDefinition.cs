@@ -17,3 +17,5 @@ public record OutputTargetDefinition(
     string?   IconName = null,
     string?   IconBackgroundColor = null  // null = uses Color as background
 );
+
+public enum OutputMediaRequirement { Video, Audio, Unavailable }

@@ -251,7 +251,7 @@ public static partial class FfmpegCommandBuilder
             return BuildLosslessJoined(items, settings, losslessDecision);
         }
 
-        string? encodedFallbackNote = settings.JoinStrategy == JoinStrategy.Automatic
+        string? encodedFallbackNote = settings.JoinStrategy == JoinStrategy.Auto
             ? L("Encoded join was used because lossless stream copy was not compatible: {0}", losslessDecision.Reason)
             : null;
 

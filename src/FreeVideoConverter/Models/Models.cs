@@ -54,4 +54,10 @@ namespace FreeVideoConverter.Models
         BluRayCommitOutcome CommitOutcome = BluRayCommitOutcome.Complete,
         string? CleanupWarning = null,
         string? PendingCleanupPath = null);
+
+    public enum BluRayCapacity { Bd25, Bd50 }
+
+    public enum BluRayQuality { Automatic, Standard, High }
+
+    public enum BluRayCommitOutcome { Complete }
 }

@@ -24,7 +24,7 @@ public class AppSettings
     public int VideoBitrateKbps { get; set; } = 8000;
     public int TargetSizeMb { get; set; } = 100;
     public bool TwoPass { get; set; }
-    public string JoinStrategy { get; set; } = "Stream copy";
+    public string JoinStrategy { get; set; } = "Auto";
     public string Language { get; set; } = "en";
 }
 

@@ -16,3 +16,27 @@ public sealed record OnlineDownloadProgress(
 public sealed record OnlineDownloadResult(
     IReadOnlyList<string> Files,
     string? Warning);
+
+/// <summary>One downloadable format of an online video, in yt-dlp's order (worst to best).</summary>
+public sealed record OnlineFormatInfo(
+    string FormatId,
+    string Extension,
+    bool HasVideo,
+    bool HasAudio,
+    int? Width,
+    int? Height,
+    double? Fps,
+    string VideoCodec,
+    string AudioCodec,
+    double? AudioBitrateKbps,
+    long? FileSizeBytes,
+    string? Language);
+
+/// <summary>An online video and the formats it can be downloaded in.</summary>
+public sealed record OnlineMediaInfo(
+    string Id,
+    string Title,
+    string Url,
+    string? ThumbnailUrl,
+    double? DurationSeconds,
+    IReadOnlyList<OnlineFormatInfo> Formats);

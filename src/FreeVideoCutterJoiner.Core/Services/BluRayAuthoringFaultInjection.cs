@@ -11,3 +11,14 @@ internal sealed class BluRayAuthoringFaultInjection
     public bool FailTransactionCleanup { get; }
     public void Hit(BluRayFaultPoint point) { if (_throwAt?.Contains(point) == true) throw new IOException($"Injected Blu-ray reliability failure at {point}."); }
 }
+
+internal enum BluRayFaultPoint
+{
+    LocalStagingCreated,
+    BeforeFolderAuthoring,
+    BeforeIsoAuthoring,
+    OutputTransactionStaged,
+    FolderCommitted,
+    BeforeIsoCommit,
+    IsoCommitted
+}

@@ -146,3 +146,9 @@ public sealed class JobConversionOptions
         JoinStrategy = joinStrategy
     };
 }
+
+public enum EncodingRateMode { Quality, AverageBitrate, TargetSize }
+
+public enum JoinStrategy { Auto, Encode, LosslessOnly }
+
+public enum HdrHandling { Auto, Preserve, ToneMapToSdr }

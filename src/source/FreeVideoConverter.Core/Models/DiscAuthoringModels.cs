@@ -14,3 +14,11 @@ public sealed class DiscAuthoringOptions
 }
 
 public sealed record DiscAuthoringProgress(double Percent, string Phase, string Detail);
+
+public enum DiscStandard { Ntsc, Pal }
+
+public enum DiscCapacity { Dvd5, Dvd9 }
+
+public enum DiscQuality { Standard, High, LongPlay }
+
+public enum DiscMenuTheme { Simple, Dark, None }
