@@ -68,9 +68,9 @@ public partial class MainWindow : Window
             availablePresets, initial.Preset, initial.OutputDirectory, initial.Resolution,
             initial.FrameRate, $"{initial.AudioBitrate} kbps", initial.Quality,
             initial.UseHardwareAcceleration, initial.PreserveMetadata,
-            initial.PreserveAllTracks, initial.HdrHandling, hasSubtitleTracks: false,
+            initial.PreserveAllTracks, initial.HdrHandling, emphasizeConvert: false,
             initial.RateMode, initial.VideoBitrateKbps, initial.TargetSizeMb, initial.TwoPass,
-            _joinStrategy, allowUseDefault: true) { Owner = this };
+            _joinStrategy, jobMode: true) { Owner = this };
         if (dialog.ShowDialog() != true) return;
         item.JobOptions = new JobConversionOptions
         {
@@ -322,7 +322,7 @@ public partial class MainWindow : Window
         if (PresetCombo.SelectedItem is not ConversionPreset preset) return;
         PresetDescriptionText.Text = preset.LocalizedDescription;
         if (preset.DefaultQuality > 0) QualitySlider.Value = preset.DefaultQuality;
-        if (preset.DefaultAudioBitrate > 0) SelectComboByContent(AudioBitrateCombo, preset.DefaultAudioBitrate + " kbps");
+        if (preset.DefaultAudioBitrate > 0) SelectComboByContent(AudioBitrateCombo, preset.DefaultAudioBitrate + " kbps", 2);
         var encodesVideo = preset.SupportsVideo && !preset.IsRemux;
         ResolutionCombo.IsEnabled = encodesVideo;
         FrameRateCombo.IsEnabled = encodesVideo;

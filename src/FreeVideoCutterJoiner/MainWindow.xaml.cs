@@ -114,7 +114,7 @@ public partial class MainWindow : Window
 
     private void ApplyProjectOptions(VideoProjectOptions options)
     {
-        SelectPreset(options.PresetId, saveSettings: false);
+        SelectPreset(options.PresetId, applyDefaults: false);
         OutputFolderText.Text = options.OutputDirectory;
         SelectComboByContent(ResolutionCombo, options.Resolution, 0);
         SelectComboByContent(FrameRateCombo, options.FrameRate, 0);
@@ -415,8 +415,8 @@ public partial class MainWindow : Window
             return;
         }
 
-        SelectPreset(presetId, saveSettings: true);
-        if (ShowOutputSettings(direct: true)) Convert_Click(sender, e);
+        SelectPreset(presetId, applyDefaults: true);
+        if (ShowOutputSettings(convertAction: true)) Convert_Click(sender, e);
     }
 
     private void PreviousFormatPage_Click(object sender, RoutedEventArgs e)
@@ -433,14 +433,14 @@ public partial class MainWindow : Window
 
     private void OutputSettings_Click(object sender, RoutedEventArgs e)
     {
-        if (ShowOutputSettings(direct: false)) Convert_Click(sender, e);
+        if (ShowOutputSettings(convertAction: false)) Convert_Click(sender, e);
     }
 
     private void BrowsePresets_Click(object sender, RoutedEventArgs e)
     {
         if (_isConverting || PresetCombo.SelectedItem is not ConversionPreset basePreset) return;
         var current = CreateCurrentSettings(
-            basePreset, OutputFolderText.Text.Trim(), createOutputDirectory: false);
+            basePreset, OutputFolderText.Text.Trim(), joinFiles: false);
         var browser = new PresetBrowserDialog(_hardware, current, _presetCatalogService,
             null, IsPresetCompatible)
         {
@@ -450,7 +450,7 @@ public partial class MainWindow : Window
             return;
 
         var settings = descriptor.CreateSettings(OutputFolderText.Text.Trim(), _joinStrategy);
-        SelectPreset(settings.Preset.Id, saveSettings: false);
+        SelectPreset(settings.Preset.Id, applyDefaults: false);
         SelectComboByContent(ResolutionCombo, settings.Resolution, 0);
         SelectComboByContent(FrameRateCombo, settings.FrameRate, 0);
         if (settings.AudioBitrate > 0)
