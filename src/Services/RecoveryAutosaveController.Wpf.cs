@@ -17,7 +17,7 @@ public sealed class RecoveryAutosaveController : IDisposable
     private readonly Action _save;
     private readonly Action? _onProjectChanged;
     private readonly DispatcherTimer _timer;
-    private readonly HashSet<MediaItem> _watched = new();
+    private readonly Dictionary<MediaItem, string> _watched = new();
     private bool _disposed;
 
     public RecoveryAutosaveController(ObservableCollection<MediaItem> items, Action save, Dispatcher dispatcher, Action? onProjectChanged = null)
@@ -47,7 +47,7 @@ public sealed class RecoveryAutosaveController : IDisposable
         _timer.Stop();
         _timer.Tick -= Timer_Tick;
         _items.CollectionChanged -= Items_CollectionChanged;
-        foreach (var item in _watched) item.PropertyChanged -= Item_PropertyChanged;
+        foreach (var item in _watched.Keys) item.PropertyChanged -= Item_PropertyChanged;
         _watched.Clear();
     }
 
@@ -57,10 +57,18 @@ public sealed class RecoveryAutosaveController : IDisposable
         ProjectChanged();
     }
 
-    // Only edits change the project; progress, status, thumbnails and results are transient.
+    // Only edits change the project; progress, status, thumbnails and results are transient,
+    // and an edit summary that is only re-read in a new language is no edit.
     private void Item_PropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(MediaItem.EditSummary)) ProjectChanged();
+        if (e.PropertyName != nameof(MediaItem.EditSummary) || sender is not MediaItem item) return;
+        var language = LocalizationService.Current.LanguageCode;
+        if (_watched.TryGetValue(item, out var seen) && seen != language)
+        {
+            _watched[item] = language;
+            return;
+        }
+        ProjectChanged();
     }
 
     private void ProjectChanged()
@@ -72,13 +80,13 @@ public sealed class RecoveryAutosaveController : IDisposable
 
     private void WatchItems()
     {
-        foreach (var item in _watched.Where(item => !_items.Contains(item)).ToList())
+        foreach (var item in _watched.Keys.Where(item => !_items.Contains(item)).ToList())
         {
             item.PropertyChanged -= Item_PropertyChanged;
             _watched.Remove(item);
         }
         foreach (var item in _items)
-            if (_watched.Add(item)) item.PropertyChanged += Item_PropertyChanged;
+            if (_watched.TryAdd(item, LocalizationService.Current.LanguageCode)) item.PropertyChanged += Item_PropertyChanged;
     }
 
     private void Timer_Tick(object? sender, EventArgs e)
