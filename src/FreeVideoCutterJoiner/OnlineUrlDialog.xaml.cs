@@ -12,7 +12,7 @@ namespace FreeVideoConverter;
 
 public partial class OnlineUrlDialog : Window
 {
-    private readonly OnlineFormatService _service;
+    private readonly OnlineFormatService _service = new();
     private CancellationTokenSource _probeCancellation;
     private OnlineMediaInfo _media;
     private OnlineFormatInfo _selectedVideo;
@@ -287,7 +287,7 @@ public partial class OnlineUrlDialog : Window
             _media.Formats.LastOrDefault(format => format.HasVideo);
         var audioChoice = AudioCombo.SelectedItem as SourceChoice;
         _selectedAudio = audioOnly || _selectedVideo?.HasAudio != true
-            ? audioChoice?.Format ?? OnlineSourceSelection.SelectAudio(_media, _selectedVideo, audioOnly)
+            ? audioChoice?.Format ?? OnlineInputSelection.SelectAudio(_media, _selectedVideo, audioOnly)
             : _selectedVideo;
         var ready = audioOnly ? _selectedAudio is not null : _selectedVideo is not null;
         AddButton.IsEnabled = ready;

@@ -36,7 +36,7 @@ public static class OnlineInputSelection
             VideoFormatIncludesAudio = !audioOnly && video!.HasAudio,
             AudioFormatId = audioOnly || !video!.HasAudio ? audio?.FormatId : null
         };
-        OnlineMediaService.BuildFormatArguments(options, allowCustomOutput: false);
+        OnlineMediaService.BuildFormatArguments(options, playlist: false);
 
         string title = string.IsNullOrWhiteSpace(info.Title) ? info.Id : info.Title;
         if (string.IsNullOrWhiteSpace(title))
@@ -89,7 +89,7 @@ public static class OnlineInputSelection
             try
             {
                 var media = await service.GetAvailableFormatsAsync(
-                    urls[index], allowCustomOptions: false, cancellationToken)
+                    urls[index], playlist: false, cancellationToken)
                     .ConfigureAwait(false);
                 var limitedVideos = media.Formats.Where(format => format.HasVideo
                     && (!rules.MaximumHeight.HasValue || format.Height <= rules.MaximumHeight.Value)
@@ -117,7 +117,7 @@ public static class OnlineInputSelection
                 {
                     media2 = media with { Formats = preferredAudio };
                 }
-                var audio = OnlineSourceSelection.SelectAudio(media2, video, rules.AudioOnly, null, null);
+                var audio = SelectAudio(media2, video, rules.AudioOnly, null, null);
                 if (!rules.AudioOnly && video is null)
                 {
                     throw new InvalidDataException(LocalizationService.Current.Text(
@@ -147,6 +147,23 @@ public static class OnlineInputSelection
                 "The playlist contains no available items."));
         }
         return new OnlineSourceBuildResult(sources.AsReadOnly(), unavailable, urls.Count + playlist.UnavailableItems);
+    }
+
+    /// <summary>
+    /// The audio that goes with <paramref name="video"/>: the video's own track when it has one, otherwise the best
+    /// separate audio format (preferring the given codec family and language); audio-only falls back to any format with audio.
+    /// </summary>
+    public static OnlineFormatInfo? SelectAudio(OnlineMediaInfo media, OnlineFormatInfo? video, bool audioOnly,
+        string? preferredCodec = null, string? preferredLanguage = null)
+    {
+        ArgumentNullException.ThrowIfNull(media);
+        if (!audioOnly && video?.HasAudio == true) return video;
+        var audio = media.Formats.Where(format => format.HasAudio && !format.HasVideo).ToArray();
+        if (audioOnly && audio.Length == 0) audio = media.Formats.Where(format => format.HasAudio).ToArray();
+        return audio.LastOrDefault(format =>
+                (preferredCodec is null || CodecFamily(format.AudioCodec) == preferredCodec)
+                && (preferredLanguage is null || format.Language == preferredLanguage))
+            ?? audio.LastOrDefault();
     }
 
     public static string DescribeVideo(OnlineFormatInfo format)

@@ -2,9 +2,36 @@ using FreeVideoConverter.Models;
 using System.Buffers;
 using System.Collections.Concurrent;
 using System.Net.Http;
+using System.IO;
 using System.Text.Json;
 
 namespace FreeVideoConverter.Services;
+
+public sealed partial class OnlineMediaService
+{
+    /// <summary>Reads the cleanup journal; a journal that is too large or invalid is set aside and read as empty.</summary>
+    private static List<OnlineCleanupJournalEntry> ReadJournalUnsafe()
+    {
+        if (!File.Exists(CleanupJournalPath)) return [];
+        List<OnlineCleanupJournalEntry>? entries = null;
+        try
+        {
+            if (new FileInfo(CleanupJournalPath).Length <= MaximumJournalBytes)
+                entries = JsonSerializer.Deserialize<List<OnlineCleanupJournalEntry>>(
+                    File.ReadAllBytes(CleanupJournalPath), CleanupJson);
+        }
+        catch (JsonException)
+        {
+        }
+        if (entries is null || entries.Count > MaximumJournalEntries ||
+            entries.Any(entry => entry is null || !IsValidJobId(entry.JobId) || !IsValidNonce(entry.Nonce)))
+        {
+            QuarantineRejectedJournalUnsafe();
+            return [];
+        }
+        return entries;
+    }
+}
 
 public sealed record OnlineDownloadProgress(
     double Percent,
