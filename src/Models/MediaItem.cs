@@ -65,7 +65,7 @@ public sealed class MediaItem : INotifyPropertyChanged
     public int CropBottom { get; set; }
     public string? SubtitlePath { get; set; }
     public bool BurnSubtitles { get; set; }
-    public string SubtitleLanguage { get; set; } = string.Empty;
+    public string SubtitleLanguage { get; set; } = "und";
     public string SubtitleTitle { get; set; } = string.Empty;
     public bool SubtitleDefault { get; set; }
     public bool SubtitleForced { get; set; }

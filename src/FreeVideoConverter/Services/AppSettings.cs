@@ -26,6 +26,7 @@ public class AppSettings
     public bool TwoPass { get; set; }
     public string JoinStrategy { get; set; } = "Auto";
     public string Language { get; set; } = "en";
+    public bool CheckYtDlpUpdatesOnStartup { get; set; }
 }
 
 /// <summary>
@@ -33,7 +34,7 @@ public class AppSettings
 /// </summary>
 public class AppSettingsService
 {
-    public AppSettingsService(string filePath) => FilePath = filePath;
+    public AppSettingsService(string? filePath = null) => FilePath = filePath ?? AppDataPaths.UnderProduct("settings.json");
 
     public string FilePath { get; }
 

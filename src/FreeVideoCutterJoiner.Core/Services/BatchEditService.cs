@@ -4,6 +4,18 @@ namespace FreeVideoConverter.Services;
 
 public sealed record BatchEditResult(int ChangedItems, int SkippedVideoSettings, int SkippedTrackSelections);
 
+/// <summary>The groups of edits that a batch apply copies from the source item.</summary>
+public sealed class BatchEditOptions
+{
+    public bool TrimAndSegments { get; init; }
+    public bool Picture { get; init; }
+    public bool Watermark { get; init; }
+    public bool AudioAndSubtitles { get; init; }
+    public bool Effects { get; init; }
+    public bool Tracks { get; init; }
+    public bool OutputProfile { get; init; }
+}
+
 public static class BatchEditService
 {
     public static BatchEditResult Apply(MediaItem source, IEnumerable<MediaItem> targets, BatchEditOptions options)
