@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using FreeVideoConverter.Models;
@@ -131,7 +132,7 @@ public sealed partial class SubtitleFileService
         return document;
     }
 
-    private static SubtitleStyle ParseAssStyle(string[] format, string[] values) => new()
+    private static SubtitleStyle ParseAssStyle(string[] format, string[] values) => new SubtitleStyle
     {
         FontFamily = Value(format, values, "Fontname", "Arial"),
         FontSize = ParseDouble(Value(format, values, "Fontsize"), 42),

@@ -1,0 +1,125 @@
+using System.IO;
+using FreeVideoConverter.Models;
+using FreeVideoConverter.Services;
+using Xunit;
+
+namespace FreeVideoConverter.Tests;
+
+public sealed class EditingTests : IDisposable
+{
+    private readonly string _directory = Directory.CreateTempSubdirectory("fvc-editing-").FullName;
+
+    public void Dispose() => Directory.Delete(_directory, true);
+
+    private static TimeSpan S(double seconds) => TimeSpan.FromSeconds(seconds);
+
+    private static string[] Texts(SubtitleDocument document) => document.Cues.Select(cue => cue.Text).ToArray();
+
+    [Fact]
+    public async Task Subtitles_LoadSrtAndAss_EditWithUndoRedo_SaveInBothFormats()
+    {
+        var srt = Path.Combine(_directory, "in.srt");
+        File.WriteAllText(srt, "1\r\n00:00:01,000 --> 00:00:02,500\r\nHello\r\nworld\r\n\r\n2\r\n00:00:03,000 --> 00:00:04,000\r\nSecond\r\n");
+        var ass = Path.Combine(_directory, "in.ass");
+        File.WriteAllText(ass, """
+            [Script Info]
+            ScriptType: v4.00+
+
+            [V4+ Styles]
+            Format: Name, Fontname, Fontsize, PrimaryColour, OutlineColour, Bold, Italic, Outline, Shadow, Alignment, MarginL, MarginV
+            Style: Default,Verdana,30,&H0000FFFF,&H00000000,-1,0,3,0,8,10,40
+
+            [Events]
+            Format: Layer, Start, End, Style, Name, MarginL, MarginR, MarginV, Effect, Text
+            Dialogue: 0,0:00:00.50,0:00:01.20,Default,,0,0,0,,Top line\Nwith, comma
+            """);
+        var files = new SubtitleFileService();
+
+        var fromSrt = await files.LoadAsync(srt);
+        var fromAss = await files.LoadAsync(ass);
+
+        Assert.Equal(SubtitleFileFormat.SubRip, fromSrt.Format);
+        Assert.Equal(["Hello" + Environment.NewLine + "world", "Second"], Texts(fromSrt));
+        Assert.Equal(S(2.5), fromSrt.Cues[0].End);
+        Assert.Equal(SubtitleFileFormat.AdvancedSubStationAlpha, fromAss.Format);
+        Assert.Equal("Top line" + Environment.NewLine + "with, comma", fromAss.Cues.Single().Text);
+        Assert.Equal(("Verdana", 30d, "#FFFF00", true, SubtitlePosition.TopCenter),
+            (fromAss.Style.FontFamily, fromAss.Style.FontSize, fromAss.Style.PrimaryColor, fromAss.Style.Bold, fromAss.Style.Position));
+
+        var session = new SubtitleEditSession(fromSrt);
+        var first = session.Document.Cues[0].Id;
+        session.UpdateCue(first, S(1), S(2), "Hi");
+        session.AddCue(new SubtitleCue { Start = S(0.2), End = S(0.8), Text = "Intro" });
+        session.SetStyle(fromAss.Style);
+        Assert.Throws<InvalidDataException>(() => session.UpdateCue(first, S(5), S(4), "Backwards"));
+        Assert.Equal(["Intro", "Hi", "Second"], Texts(session.Document));
+
+        Assert.True(session.Undo());
+        Assert.True(session.Undo());
+        Assert.Equal(["Hi", "Second"], Texts(session.Document));
+        Assert.Equal("Arial", session.Document.Style.FontFamily);
+        Assert.True(session.Redo());
+        Assert.True(session.Redo());
+        Assert.False(session.CanRedo);
+        Assert.Equal("Hello" + Environment.NewLine + "world", fromSrt.Cues[0].Text);
+
+        var savedSrt = Path.Combine(_directory, "out.srt");
+        var savedAss = Path.Combine(_directory, "out.ass");
+        await files.SaveAsync(session.Document, savedSrt, SubtitleFileFormat.SubRip, overwrite: false);
+        await files.SaveAsync(session.Document, savedAss, SubtitleFileFormat.AdvancedSubStationAlpha, overwrite: false);
+        await Assert.ThrowsAsync<IOException>(() => files.SaveAsync(session.Document, savedSrt, SubtitleFileFormat.SubRip, overwrite: false));
+
+        var reloadedSrt = await files.LoadAsync(savedSrt);
+        var reloadedAss = await files.LoadAsync(savedAss);
+        Assert.Equal(["Intro", "Hi", "Second"], Texts(reloadedSrt));
+        Assert.Equal(["Intro", "Hi", "Second"], Texts(reloadedAss));
+        Assert.Equal(session.Document.Cues.Select(cue => (cue.Start, cue.End)), reloadedAss.Cues.Select(cue => (cue.Start, cue.End)));
+        Assert.Equal(("Verdana", "#FFFF00", SubtitlePosition.TopCenter),
+            (reloadedAss.Style.FontFamily, reloadedAss.Style.PrimaryColor, reloadedAss.Style.Position));
+    }
+
+    [Fact]
+    public async Task SubtitleWorkTransaction_PreparesACandidateAndCommitsIt()
+    {
+        var transaction = new SubtitleWorkTransaction(root: Path.Combine(_directory, "work"));
+        var document = new SubtitleDocument();
+        document.Cues.Add(new SubtitleCue { Start = S(1), End = S(2), Text = "Hello" });
+        var mediaId = Guid.NewGuid();
+
+        await Assert.ThrowsAsync<FormatException>(() => transaction.PrepareAsync(document, mediaId, SubtitleOutputMode.EmbeddedTrack, "not a tag", "", false, false));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => transaction.PrepareAsync(new SubtitleDocument(), mediaId, SubtitleOutputMode.EmbeddedTrack, "en", "", false, false));
+
+        var discarded = await transaction.PrepareAsync(document, mediaId, SubtitleOutputMode.BurnIntoVideo, "en", "", false, false);
+        discarded.Dispose();
+        Assert.False(File.Exists(discarded.CandidatePath));
+
+        using var candidate = await transaction.PrepareAsync(document, mediaId, SubtitleOutputMode.EmbeddedTrack, " zh-CN ", "Chinese", true, false);
+        Assert.True(File.Exists(candidate.CandidatePath));
+        Assert.Equal("zh-CN", candidate.Language);
+
+        var committed = candidate.Commit();
+
+        Assert.Equal(transaction.GetCommittedPath(mediaId), committed);
+        Assert.False(File.Exists(candidate.CandidatePath));
+        Assert.Equal(["Hello"], Texts(await new SubtitleFileService().LoadAsync(committed)));
+    }
+
+    [Fact]
+    public void SubtitleTimesAndStyles_ParseTypedTimesAndFallBackToUsableStyles()
+    {
+        Assert.True(SubtitleCue.TryParseTime(" 01:02:03.450 ", out var time));
+        Assert.Equal(new TimeSpan(0, 1, 2, 3, 450), time);
+        Assert.Equal("01:02:03.450", SubtitleCue.FormatTime(time));
+        Assert.True(SubtitleCue.TryParseTime("00:00:07", out time));
+        Assert.Equal(S(7), time);
+        Assert.False(SubtitleCue.TryParseTime("-00:00:01.000", out _));
+        Assert.False(SubtitleCue.TryParseTime("1.5", out _));
+        Assert.False(SubtitleCue.TryParseTime(null, out _));
+
+        var document = new SubtitleDocument { Style = new SubtitleStyle { PrimaryColor = "red", OutlineColor = "#00ff80", FontFamily = " ", FontSize = double.NaN } };
+        document.Cues.Add(new SubtitleCue { Start = S(0), End = S(1), Text = "x" });
+        var ass = new SubtitleFileService().Serialize(document, SubtitleFileFormat.AdvancedSubStationAlpha);
+
+        Assert.Contains("Style: Default,Arial,42,&H00FFFFFF,&H000000FF,&H0080FF00,", ass);
+    }
+}
