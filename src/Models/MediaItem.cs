@@ -179,6 +179,16 @@ public sealed class MediaItem : INotifyPropertyChanged
         OnPropertyChanged(nameof(CanEditSource));
     }
 
+    /// <summary>Takes the probe of a downloaded online source into this row, which then reads as a local file.</summary>
+    public void ApplyPreparedSource(MediaItem probed)
+    {
+        (FilePath, Duration, Width, Height, FrameRate, VideoCodec, PixelFormat, HdrTransfer) = (probed.FilePath, probed.Duration, probed.Width, probed.Height, probed.FrameRate, probed.VideoCodec, probed.PixelFormat, probed.HdrTransfer);
+        (HasVideo, HasAudio, VideoTrackCount, AudioTrackCount, SubtitleTrackCount, AttachmentTrackCount, ChapterCount) = (probed.HasVideo, probed.HasAudio, probed.VideoTrackCount, probed.AudioTrackCount, probed.SubtitleTrackCount, probed.AttachmentTrackCount, probed.ChapterCount);
+        (AudioTracks, SubtitleTracks, Chapters) = (probed.AudioTracks, probed.SubtitleTracks, probed.Chapters);
+        ThumbnailPath ??= probed.ThumbnailPath;
+        OnPropertyChanged(null);
+    }
+
     public void NotifyEditSummary() => OnPropertyChanged(nameof(EditSummary));
 
     public void NotifyLocalizationChanged()
