@@ -206,7 +206,7 @@ public partial class MainWindow : Window
             foreach (var item in unownedPreparedItems)
             {
                 cancellation.Token.ThrowIfCancellationRequested();
-                if (_knownPaths.Add(item.FilePath)) { _mediaItems.Add(item); added++; }
+                if (_knownPaths.Add(item.SourceIdentity)) { _mediaItems.Add(item); added++; }
                 else await _discTitleAdapter.ReleaseAsync(item);
             }
             unownedPreparedItems = [];

@@ -45,7 +45,7 @@ namespace FreeVideoConverter.Models
 
     /// <summary>The artifacts written when a Blu-ray authoring job succeeds.</summary>
     public sealed record BluRayAuthoringResult(
-        string BluRayFolder,
+        string? BluRayFolder,
         string? IsoPath,
         long AuthoredBytes,
         int ChapterCount,

@@ -208,8 +208,8 @@ internal static class DiscSourceBluRayParser
                 int? pid = data[entry] switch
                 {
                     1 => data[entry + 1] * 256 + data[entry + 2],
-                    2 or 4 when entryLength >= 4 => data[entry + 2] * 256 + data[entry + 3],
-                    3 when entryLength >= 5 => data[entry + 3] * 256 + data[entry + 4],
+                    2 or 4 when entryLength >= 5 => data[entry + 3] * 256 + data[entry + 4],
+                    3 when entryLength >= 4 => data[entry + 2] * 256 + data[entry + 3],
                     _ => null
                 };
                 cursor = next;

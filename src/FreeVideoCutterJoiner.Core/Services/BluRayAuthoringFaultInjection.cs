@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace FreeVideoConverter.Services;
 
 internal sealed class BluRayAuthoringFaultInjection
