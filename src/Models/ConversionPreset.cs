@@ -26,5 +26,6 @@ public sealed record ConversionPreset(
     string SearchTerms = "")
 {
     public string LocalizedDescription => LocalizationService.Current.Text(Description);
+    public bool CanJoin => SupportsVideo && !IsRemux && Id != "gif";
     public override string ToString() => Name;
 }

@@ -99,7 +99,7 @@ public sealed class ConversionHistoryService
     }
 
     public static ConversionHistoryEntry Create(
-        IReadOnlyList<MediaItem> items, ConversionSettings settings, ConversionResult result, bool isRetry)
+        IReadOnlyList<MediaItem> items, ConversionSettings settings, ConversionResult result, bool isRetry = false)
     {
         string? log = result.DiagnosticLog;
         if (log is { Length: > MaximumLogCharacters })
