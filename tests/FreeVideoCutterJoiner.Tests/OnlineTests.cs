@@ -85,7 +85,7 @@ public sealed class OnlineTests(OnlineTestServer server) : IClassFixture<OnlineT
     private static readonly FfmpegLocator Locator = new();
 
     [Fact]
-    public async Task QueuedUrl_ReadsFormatsThenDownloadsAndProbesIntoTheSameItem()
+    public async Task QueuedUrl_ReadsFormatsThenDownloadsAndProbesIntoTheSameItemWhichConverts()
     {
         var media = await new OnlineFormatService().GetAvailableFormatsAsync(server.Root + "clip.mp4", false, CancellationToken.None);
 
@@ -102,6 +102,7 @@ public sealed class OnlineTests(OnlineTestServer server) : IClassFixture<OnlineT
 
         var preparation = new OnlineSourcePreparationService(Locator);
         var messages = new List<string>();
+        var output = Directory.CreateTempSubdirectory("fvc-online-out-").FullName;
         preparation.ProgressChanged += (_, progress) => { lock (messages) messages.Add(progress.Message); };
         try
         {
@@ -114,10 +115,16 @@ public sealed class OnlineTests(OnlineTestServer server) : IClassFixture<OnlineT
             Assert.InRange(item.Duration.TotalSeconds, 1.5, 2.5);
             Assert.Contains("Downloading source video", messages);
             Assert.Equal("Input source ready", messages[^1]);
+
+            var settings = new ConversionSettings { Preset = PresetCatalog.All[0], OutputDirectory = output, UseHardwareAcceleration = false };
+            var result = Assert.Single(await new ConversionService(Locator).ConvertBatchAsync([item], settings, HardwareCapabilities.None, CancellationToken.None));
+            Assert.True(result.Success, result.Error);
+            Assert.True(File.Exists(result.OutputPath));
         }
         finally
         {
             Directory.Delete(Path.GetDirectoryName(item.FilePath)!, true);
+            Directory.Delete(output, true);
         }
     }
 
