@@ -33,7 +33,7 @@ public class AppSettings
 /// </summary>
 public class AppSettingsService
 {
-    public AppSettingsService(string filePath) => FilePath = filePath;
+    public AppSettingsService(string? filePath = null) => FilePath = filePath ?? AppDataPaths.UnderProduct("settings.json");
 
     public string FilePath { get; }
 
