@@ -51,6 +51,9 @@ public sealed partial class LocalizationService
 
     private void ApplyElement(DependencyObject element)
     {
+        if (element is Window window)
+            Translate(window, Window.TitleProperty);
+
         switch (element)
         {
             case TextBlock text when !(bool)text.GetValue(IsLiveTextProperty):
@@ -60,10 +63,6 @@ public sealed partial class LocalizationService
                 break;
             case Run run when !IsInsideLiveText(run):
                 Translate(run, Run.TextProperty);
-                break;
-            case Window window:
-                Translate(window, Window.TitleProperty);
-                Translate(window, ContentControl.ContentProperty);
                 break;
             case ComboBoxItem { Tag: null }:
                 // Without a Tag the item's text is its value.
