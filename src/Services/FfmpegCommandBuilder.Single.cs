@@ -10,6 +10,7 @@ public static partial class FfmpegCommandBuilder
     public static FfmpegJob Build(MediaItem item, ConversionSettings settings, HardwareCapabilities hardware)
     {
         Validate(item, settings);
+        Directory.CreateDirectory(settings.OutputDirectory);
         ConversionPreset preset = settings.Preset;
         bool gif = preset.Id == "gif";
         bool remux = preset.IsRemux;
