@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using FreeVideoConverter.Models;
 using FreeVideoConverter.Services;
@@ -14,6 +15,33 @@ public sealed class EditingTests : IDisposable
     private static TimeSpan S(double seconds) => TimeSpan.FromSeconds(seconds);
 
     private static string[] Texts(SubtitleDocument document) => document.Cues.Select(cue => cue.Text).ToArray();
+
+    private static string Run(string tool, params string[] arguments)
+    {
+        var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Tools", tool + ".exe")) { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var argument in arguments) startInfo.ArgumentList.Add(argument);
+        using var process = Process.Start(startInfo)!;
+        var error = process.StandardError.ReadToEndAsync();
+        var output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Assert.True(process.ExitCode == 0, error.Result);
+        return output.Trim();
+    }
+
+    private static string Probe(string path, string entries) =>
+        Run("ffprobe", "-v", "error", "-show_entries", entries, "-of", "csv=p=0", path);
+
+    /// <summary>A 3-second MKV with an AAC track (English) and a SubRip track (French, default).</summary>
+    private string CreateMkvWithAudioAndSubtitles()
+    {
+        var srt = Path.Combine(_directory, "source.srt");
+        File.WriteAllText(srt, "1\n00:00:00,500 --> 00:00:02,000\nHello\n");
+        var mkv = Path.Combine(_directory, "source.mkv");
+        Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "testsrc=size=160x120:rate=10:duration=3", "-f", "lavfi", "-i", "sine=duration=3",
+            "-i", srt, "-map", "0", "-map", "1", "-map", "2", "-c:v", "libx264", "-preset", "ultrafast", "-c:a", "aac", "-c:s", "srt",
+            "-metadata:s:a:0", "language=eng", "-metadata:s:s:0", "language=fra", "-disposition:s:0", "default", mkv);
+        return mkv;
+    }
 
     [Fact]
     public async Task Subtitles_LoadSrtAndAss_EditWithUndoRedo_SaveInBothFormats()
@@ -121,5 +149,68 @@ public sealed class EditingTests : IDisposable
         var ass = new SubtitleFileService().Serialize(document, SubtitleFileFormat.AdvancedSubStationAlpha);
 
         Assert.Contains("Style: Default,Arial,42,&H00FFFFFF,&H000000FF,&H0080FF00,", ass);
+    }
+
+    [Fact]
+    public async Task Extraction_WritesTheAudioAndSubtitleStreamsOfAnMkv_AFrameAndAnImageSequence()
+    {
+        var mkv = CreateMkvWithAudioAndSubtitles();
+        var service = new MediaExtractionService(new FfmpegLocator());
+        var started = new List<int>();
+        var progress = new List<MediaExtractionProgress>();
+        service.BatchItemStarting += (_, e) => started.Add(e.ItemNumber);
+        service.ProgressChanged += (_, e) => { lock (progress) progress.Add(e); };
+
+        var streams = await service.ProbeExtractableStreamsAsync(mkv, CancellationToken.None);
+
+        Assert.Equal([(ExtractableStreamKind.Audio, 0, "aac", "eng", false), (ExtractableStreamKind.Subtitle, 0, "subrip", "fra", true)],
+            streams.Select(stream => (stream.Kind, stream.TypeIndex, stream.Codec, stream.Language, stream.IsDefault)));
+        var requests = streams.Select(stream => new StreamExtractionRequest(mkv, stream,
+            Path.Combine(_directory, "out-" + stream.Kind + MediaExtractionService.SuggestExtension(stream)), true)).ToArray();
+        var batch = await service.ExtractStreamsBatchAsync(requests, CancellationToken.None);
+
+        Assert.Equal([1, 2], started);
+        Assert.Equal(requests.Select(request => request.OutputPath), batch.CompletedOutputPaths);
+        Assert.Equal("aac,audio", Probe(batch.CompletedOutputPaths[0], "stream=codec_type,codec_name"));
+        Assert.Contains("Hello", File.ReadAllText(batch.CompletedOutputPaths[1]));
+
+        var frame = await service.ExtractFrameAsync(new FrameExtractionRequest(mkv, S(1.5), Path.Combine(_directory, "frame.jpg"), 2, 80), CancellationToken.None);
+        Assert.Equal("80,60", Probe(frame.OutputPaths[0], "stream=width,height"));
+
+        var sequence = await service.ExtractImageSequenceAsync(new ImageSequenceExtractionRequest(mkv, S(0.5), S(2.5), S(0.5), Path.Combine(_directory, "frames"), ".png", 2, null), CancellationToken.None);
+        Assert.Equal(4, sequence.OutputPaths.Count);
+        Assert.All(sequence.OutputPaths, path => Assert.Equal("160,120", Probe(path, "stream=width,height")));
+        Assert.Equal("Completed · 4 frames", progress.Last().Detail);
+        Assert.Equal(["frame.jpg", "frames", "out-Audio.m4a", "out-Subtitle.srt", "source.mkv", "source.srt"],
+            Directory.GetFileSystemEntries(_directory).Select(Path.GetFileName).Order(StringComparer.Ordinal));
+    }
+
+    [Fact]
+    public async Task Extraction_NeverOverwrites_ReportsBatchFailureAndCancellation_AndChecksTheFrameCount()
+    {
+        var mkv = CreateMkvWithAudioAndSubtitles();
+        var service = new MediaExtractionService(new FfmpegLocator());
+        var streams = await service.ProbeExtractableStreamsAsync(mkv, CancellationToken.None);
+        var existing = Path.Combine(_directory, "existing.srt");
+        File.WriteAllText(existing, "keep");
+        var audio = Path.Combine(_directory, "audio.m4a");
+
+        var failed = await Assert.ThrowsAsync<MediaExtractionBatchFailedException>(() => service.ExtractStreamsBatchAsync(
+            [new StreamExtractionRequest(mkv, streams[0], audio, true), new StreamExtractionRequest(mkv, streams[1], existing, true)], CancellationToken.None));
+        Assert.Equal((2, 2), (failed.FailedItemNumber, failed.TotalItems));
+        Assert.Equal([audio], failed.CompletedOutputPaths);
+        Assert.Equal("keep", File.ReadAllText(existing));
+
+        using var cancellation = new CancellationTokenSource();
+        cancellation.Cancel();
+        var canceled = await Assert.ThrowsAsync<MediaExtractionBatchCanceledException>(() => service.ExtractStreamsBatchAsync(
+            [new StreamExtractionRequest(mkv, streams[1], Path.Combine(_directory, "never.srt"), true)], cancellation.Token));
+        Assert.Empty(canceled.CompletedOutputPaths);
+
+        var shortfall = await Assert.ThrowsAsync<InvalidDataException>(() => service.ExtractImageSequenceAsync(
+            new ImageSequenceExtractionRequest(mkv, S(0), S(5), S(1), Path.Combine(_directory, "frames"), ".jpg", 2, null), CancellationToken.None));
+        Assert.Equal("The media engine created 3 frames; 5 were expected.", shortfall.Message);
+        Assert.Equal(["audio.m4a", "existing.srt", "source.mkv", "source.srt"],
+            Directory.GetFileSystemEntries(_directory).Select(Path.GetFileName).Order(StringComparer.Ordinal));
     }
 }
