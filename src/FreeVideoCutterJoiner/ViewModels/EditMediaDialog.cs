@@ -1579,6 +1579,67 @@ public partial class EditMediaDialog : Window
         ChapterGrid.SelectedIndex = _chapters.Count == 0 ? -1 : 0;
     }
 
+    private void Apply_Click(object sender, RoutedEventArgs e)
+    {
+        ChapterGrid.CommitEdit(DataGridEditingUnit.Row, true);
+        if (!TryReadCropValues(out var crop, true)) return;
+        if (!ChapterTimelineService.TryValidateLinear(_chapters, _item.Duration, out string chapterError))
+        {
+            EditTabs.SelectedItem = ChaptersTab;
+            MessageBox.Show(this, T(chapterError), T("Chapters"), MessageBoxButton.OK, MessageBoxImage.Information);
+            return;
+        }
+        string? subtitlePath = string.IsNullOrWhiteSpace(SubtitleText.Text) ? null : SubtitleText.Text.Trim();
+        if (_pendingSubtitleCandidate is not null && PathsEqual(_pendingSubtitleCandidate.CandidatePath, subtitlePath))
+        {
+            try { subtitlePath = _pendingSubtitleCandidate.Commit(); }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, ex.Message, T("Subtitles"), MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+        }
+
+        _item.TrimStart = Timeline.LowerValue <= 0 ? null : TimeSpan.FromSeconds(Timeline.LowerValue);
+        _item.TrimEnd = Timeline.UpperValue >= Timeline.Maximum ? null : TimeSpan.FromSeconds(Timeline.UpperValue);
+        _item.Segments.Clear();
+        _item.Segments.AddRange(_segments.Select(segment => new MediaSegment { Name = segment.Name, Start = segment.Start, End = segment.End }));
+        _item.Chapters.Clear();
+        _item.Chapters.AddRange(_chapters.Select(chapter => chapter.Clone()));
+        _item.Rotation = Enum.Parse<Models.Rotation>((RotationCombo.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "None");
+        (_item.CropLeft, _item.CropTop, _item.CropRight, _item.CropBottom) = crop;
+        _item.SubtitlePath = subtitlePath;
+        _item.BurnSubtitles = BurnSubtitleCheck.IsChecked == true;
+        _item.SubtitleLanguage = _subtitleLanguage;
+        _item.SubtitleTitle = _subtitleTitle;
+        _item.SubtitleDefault = _subtitleDefault;
+        _item.SubtitleForced = _subtitleForced;
+        _item.NormalizeAudio = NormalizeAudioCheck.IsChecked == true;
+        _item.AudioGainDb = AudioGainSlider.Value;
+        _item.AudioNoiseReduction = AudioNoiseReductionCheck.IsChecked == true;
+        _item.AudioCompressor = AudioCompressorCheck.IsChecked == true;
+        _item.Deinterlace = DeinterlaceCheck.IsChecked == true;
+        _item.Detelecine = DetelecineCheck.IsChecked == true;
+        _item.DenoiseStrength = ParseEffectStrength(DenoiseCombo);
+        _item.DebandStrength = ParseEffectStrength(DebandCombo);
+        _item.SharpenStrength = ParseEffectStrength(SharpenCombo);
+        _item.Brightness = BrightnessSlider.Value / 100;
+        _item.Contrast = ContrastSlider.Value / 100;
+        _item.Saturation = SaturationSlider.Value / 100;
+        _item.Gamma = GammaSlider.Value / 100;
+        _item.HueDegrees = HueSlider.Value;
+        _item.FadeInSeconds = FadeInSlider.Value;
+        _item.FadeOutSeconds = FadeOutSlider.Value;
+        _item.Grayscale = GrayscaleCheck.IsChecked == true;
+        _item.WatermarkPath = EnableWatermarkCheck.IsChecked == true ? _watermarkPath : null;
+        _item.WatermarkPlacement = _watermarkPlacement;
+        _item.WatermarkX = _watermarkX;
+        _item.WatermarkY = _watermarkY;
+        _item.WatermarkScalePercent = WatermarkSizeSlider.Value;
+        _item.WatermarkOpacityPercent = WatermarkOpacitySlider.Value;
+        DialogResult = true;
+    }
+
     private void Cancel_Click(object sender, RoutedEventArgs e) => DialogResult = false;
 
     private void ReleasePendingSubtitleCandidate()
