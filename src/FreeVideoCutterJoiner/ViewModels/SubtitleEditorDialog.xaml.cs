@@ -38,6 +38,9 @@ public partial class SubtitleEditorDialog : Window
         CueStartText.Text = SubtitleCue.FormatTime(TimeSpan.Zero);
         CueEndText.Text = SubtitleCue.FormatTime(TimeSpan.FromSeconds(2));
         LocalizationService.Current.Apply(this);
+        CueStartColumn.Header = T("Start");
+        CueEndColumn.Header = T("End");
+        CueTextColumn.Header = T("Text");
         PreviewKeyDown += SubtitleEditorDialog_PreviewKeyDown;
         RefreshDocument();
     }
