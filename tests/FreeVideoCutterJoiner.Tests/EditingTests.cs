@@ -43,6 +43,29 @@ public sealed class EditingTests : IDisposable
         return mkv;
     }
 
+    private static async Task<MediaItem> ProbeAsync(string path) =>
+        await new MediaProbeService(new FfmpegLocator()).ProbeMetadataOnlyAsync(path, CancellationToken.None);
+
+    private async Task<string> ConvertAsync(MediaItem item, string presetId)
+    {
+        var settings = new ConversionSettings { Preset = PresetCatalog.All.First(preset => preset.Id == presetId), OutputDirectory = Directory.CreateDirectory(Path.Combine(_directory, "out")).FullName };
+        var result = (await new ConversionService(new FfmpegLocator()).ConvertBatchAsync([item], settings, HardwareCapabilities.None, CancellationToken.None)).Single();
+        Assert.True(result.Success, result.Error + result.DiagnosticLog);
+        return result.OutputPath!;
+    }
+
+    private static int BrightestLuma(string video, double seconds)
+    {
+        var startInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "Tools", "ffmpeg.exe")) { RedirectStandardError = true };
+        foreach (var argument in new[] { "-hide_banner", "-ss", seconds.ToString(System.Globalization.CultureInfo.InvariantCulture), "-i", video, "-frames:v", "1",
+                     "-vf", "signalstats,metadata=print:key=lavfi.signalstats.YMAX", "-f", "null", "-" })
+            startInfo.ArgumentList.Add(argument);
+        using var process = Process.Start(startInfo)!;
+        var log = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        return int.Parse(log.Split("lavfi.signalstats.YMAX=")[1].Split('\n')[0].Trim());
+    }
+
     [Fact]
     public async Task Subtitles_LoadSrtAndAss_EditWithUndoRedo_SaveInBothFormats()
     {
@@ -212,5 +235,89 @@ public sealed class EditingTests : IDisposable
         Assert.Equal("The media engine created 3 frames; 5 were expected.", shortfall.Message);
         Assert.Equal(["audio.m4a", "existing.srt", "source.mkv", "source.srt"],
             Directory.GetFileSystemEntries(_directory).Select(Path.GetFileName).Order(StringComparer.Ordinal));
+    }
+
+    [Fact]
+    public async Task Conversion_BurnsSubtitlesIntoThePicture_OrAddsThemAsASoftTrack()
+    {
+        var source = Path.Combine(_directory, "black.mp4");
+        Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "color=black:size=320x240:rate=10:duration=3", "-f", "lavfi", "-i", "sine=duration=3",
+            "-c:v", "libx264", "-preset", "ultrafast", "-c:a", "aac", source);
+        var srt = Path.Combine(_directory, "white.srt");
+        File.WriteAllText(srt, "1\n00:00:01,000 --> 00:00:02,500\nHELLO HELLO\n");
+
+        var burned = await ProbeAsync(source);
+        burned.SubtitlePath = srt;
+        burned.BurnSubtitles = true;
+        var burnedOutput = await ConvertAsync(burned, "mp4-h264");
+        var soft = await ProbeAsync(source);
+        soft.SubtitlePath = srt;
+        soft.SubtitleLanguage = "fra";
+        soft.SubtitleTitle = "Français";
+        var softOutput = await ConvertAsync(soft, "mkv-h264");
+
+        Assert.Equal("video\naudio", Probe(burnedOutput, "stream=codec_type"));
+        Assert.True(BrightestLuma(burnedOutput, 1.5) > 150);
+        Assert.True(BrightestLuma(burnedOutput, 0.3) < 40);
+        Assert.Equal("subrip,fra,Français", Probe(softOutput, "stream=codec_name:stream_tags=language,title").Split('\n').Last().Trim());
+        Assert.True(BrightestLuma(softOutput, 1.5) < 40);
+    }
+
+    [Fact]
+    public async Task Conversion_CropRotationAndWatermark_GiveTheExpectedOutputSize()
+    {
+        var source = Path.Combine(_directory, "source.mp4");
+        Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=10:duration=2", "-c:v", "libx264", "-preset", "ultrafast", source);
+        var logo = Path.Combine(_directory, "logo.png");
+        Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "color=red:size=64x32", "-frames:v", "1", logo);
+
+        var item = await ProbeAsync(source);
+        (item.CropLeft, item.CropRight, item.CropTop, item.CropBottom) = (20, 60, 10, 30);
+        item.Rotation = Rotation.Clockwise90;
+        item.WatermarkPath = logo;
+        item.WatermarkPlacement = WatermarkPlacement.TopLeft;
+        (item.WatermarkX, item.WatermarkY) = (0, 0);
+
+        var output = await ConvertAsync(item, "mp4-h264");
+
+        Assert.Equal("200,240", Probe(output, "stream=width,height"));
+    }
+
+    [Fact]
+    public async Task Preview_MakesAProxyForASourceMediaElementCannotPlay_AndFramesForScrubbing()
+    {
+        var avi = Path.Combine(_directory, "source.avi");
+        Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "testsrc=size=320x240:rate=10:duration=3", "-f", "lavfi", "-i", "sine=duration=3",
+            "-c:v", "mpeg4", "-c:a", "mp3", avi);
+        var mp4 = Path.Combine(_directory, "source.mp4");
+        Run("ffmpeg", "-v", "error", "-i", avi, "-c:v", "libx264", "-preset", "ultrafast", "-c:a", "aac", mp4);
+        var proxies = new PreviewProxyService(new FfmpegLocator());
+        var reports = new List<PreviewPreparationProgress>();
+        var progress = new Progress<PreviewPreparationProgress>(report => { lock (reports) reports.Add(report); });
+
+        var original = await proxies.PrepareAsync(await ProbeAsync(mp4), progress, CancellationToken.None, false);
+        var proxy = await proxies.PrepareAsync(await ProbeAsync(avi), progress, CancellationToken.None, false);
+
+        Assert.Equal((mp4, false), (original.FilePath, original.IsProxy));
+        Assert.True(proxy.IsProxy);
+        Assert.Equal("h264,video\naac,audio", Probe(proxy.FilePath, "stream=codec_name,codec_type"));
+        Assert.Equal(proxy, await proxies.PrepareAsync(await ProbeAsync(avi), progress, CancellationToken.None, false));
+        var forced = await proxies.PrepareAsync(await ProbeAsync(mp4), progress, CancellationToken.None, true);
+        Assert.True(forced.IsProxy);
+        lock (reports) Assert.Contains(reports, report => report.Message == "Optimizing preview for smooth playback" && report.Percent is > 0 and < 100);
+
+        var frames = new PreviewFrameService(new FfmpegLocator());
+        var middle = await frames.ExtractAsync(avi, S(1), CancellationToken.None);
+        var end = await frames.ExtractAsync(avi, S(3), CancellationToken.None);
+        Assert.True(Path.IsPathRooted(middle));
+        Assert.Equal("320,240", Probe(middle, "stream=width,height"));
+        Assert.Equal("320,240", Probe(end, "stream=width,height"));
+
+        // A source that never delivers data keeps ffmpeg waiting until the request is cancelled.
+        var fifo = Path.Combine(_directory, "stalled.ts");
+        Process.Start("mkfifo", [fifo])!.WaitForExit();
+        using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => frames.ExtractAsync(fifo, S(1), cancellation.Token).WaitAsync(TimeSpan.FromSeconds(20)));
+        foreach (var cached in new[] { proxy.FilePath, forced.FilePath, middle, end }) File.Delete(cached);
     }
 }
