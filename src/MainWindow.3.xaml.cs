@@ -204,6 +204,7 @@ public partial class WatchFolderWindow : Window
         {
             var state = new WatchFolderState { InputFolder = InputFolderText.Text, OutputFolder = OutputFolderText.Text, ProcessedIdentities = _processed.TakeLast(10000).ToList() };
             var temp = StatePath + ".tmp";
+            Directory.CreateDirectory(Path.GetDirectoryName(StatePath)!);
             File.WriteAllText(temp, System.Text.Json.JsonSerializer.Serialize(state));
             File.Move(temp, StatePath, overwrite: true);
         }
