@@ -26,6 +26,7 @@ public class AppSettings
     public bool TwoPass { get; set; }
     public string JoinStrategy { get; set; } = "Auto";
     public string Language { get; set; } = "en";
+    public bool CheckYtDlpUpdatesOnStartup { get; set; }
 }
 
 /// <summary>
