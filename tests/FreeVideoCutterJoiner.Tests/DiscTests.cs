@@ -39,6 +39,11 @@ public sealed class DiscTests : IDisposable
         Assert.True(new FileInfo(result.IsoPath!).Length > 0);
         Assert.Contains("Creating DVD menu", phases);
         Assert.Equal(["Test DVD DVD", "Test DVD.iso"], Directory.EnumerateFileSystemEntries(Path.Combine(_root, "out")).Select(Path.GetFileName).Order());
+        // The menu's first navigation pack holds the button count (PCI byte 113) and then 18-byte button entries
+        // (PCI byte 142 on) that start with each button's area: both title rows must have one.
+        var nav = File.ReadAllBytes(Path.Combine(result.DvdFolder!, "VIDEO_TS", "VIDEO_TS.VOB"))[0x2D..0x82D];
+        Assert.Equal(2, nav[113]);
+        Assert.Equal([640, 640], new[] { 142, 160 }.Select(entry => ((nav[entry + 1] & 3) << 8) | nav[entry + 2]));
 
         var scan = await new DiscSourceImportService().ScanAsync(result.DvdFolder!, AllTitles);
         Assert.Equal(DiscSourceKind.DvdVideo, scan.Kind);
