@@ -63,9 +63,17 @@ public sealed class DiscTests : IDisposable
         Assert.True(converted.Success, converted.Error);
         Assert.True(File.Exists(converted.OutputPath));
 
+        // A saved project keeps the disc title, and loading it prepares the title again.
+        var saved = ProjectService.CaptureItem(prepared, info.Source);
+        var restored = (await adapter.CreateMediaItemsAsync([ProjectService.RestoreDiscTitle(saved.DiscTitle!)])).Single();
+        Assert.Equal(prepared.Duration, restored.Duration);
+
         await adapter.ReleaseAsync(prepared);
         Assert.False(File.Exists(info.PreparedPath));
         Assert.False(adapter.TryGetPreparationInfo(prepared, out _));
+        Assert.True(File.Exists(restored.FilePath));
+        await adapter.DisposeAsync();
+        Assert.False(File.Exists(restored.FilePath));
     }
 
     [Fact]
