@@ -132,16 +132,20 @@ public sealed class DiscAuthoringService
             : ("0x203A5C", "0xFFFFFF", "0xF2C14E", "0x7FD17F");
         const int rowHeight = 36;
         var top = height / 4;
-        // Text goes through files so that no title needs filter escaping.
+        // Text and font go through files in the work folder so that no title or path needs filter escaping;
+        // without a font file (no Windows Arial) drawtext asks fontconfig for its default font.
+        var windowsFont = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "arial.ttf");
+        var font = File.Exists(windowsFont) ? ":fontfile=menu.ttf" : string.Empty;
+        if (font.Length > 0) File.Copy(windowsFont, Path.Combine(work, "menu.ttf"));
         await File.WriteAllTextAsync(Path.Combine(work, "m0.txt"), string.IsNullOrWhiteSpace(options.DiscTitle) ? "My Video DVD" : options.DiscTitle.Trim(), new UTF8Encoding(false), token);
-        var textFilters = new List<string> { $"drawtext=textfile=m0.txt:expansion=none:fontcolor={text}:fontsize=34:x=(w-text_w)/2:y={top - 64}" };
+        var textFilters = new List<string> { $"drawtext=textfile=m0.txt{font}:expansion=none:fontcolor={text}:fontsize=34:x=(w-text_w)/2:y={top - 64}" };
         var boxes = new List<(int Y, int Height)>();
         for (int index = 0; index < titles.Count; index++)
         {
             var y = top + index * rowHeight;
             var name = string.IsNullOrWhiteSpace(titles[index].Media.Title) ? titles[index].Media.FileName : titles[index].Media.Title;
             await File.WriteAllTextAsync(Path.Combine(work, $"m{index + 1}.txt"), $"{index + 1}. {name}  ({FormatDuration(titles[index].Duration)})", new UTF8Encoding(false), token);
-            textFilters.Add($"drawtext=textfile=m{index + 1}.txt:expansion=none:fontcolor={text}:fontsize=22:x=96:y={y + 8}");
+            textFilters.Add($"drawtext=textfile=m{index + 1}.txt{font}:expansion=none:fontcolor={text}:fontsize=22:x=96:y={y + 8}");
             boxes.Add((y, rowHeight - 4));
         }
         string Boxes(string color) => string.Join(',', boxes.Select(box => $"drawbox=x=80:y={box.Y}:w=560:h={box.Height}:color={color}@1:t=3"));
