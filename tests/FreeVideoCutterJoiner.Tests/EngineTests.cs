@@ -70,7 +70,7 @@ public sealed class EngineTests
     };
 
     [Fact]
-    public async Task ProbeMetadataOnlyAsync_ReadsStreamsTracksChaptersAndHdrTransfer()
+    public async Task ProbeAsync_ReadsStreamsTracksChaptersHdrTransferAndAThumbnail()
     {
         using var media = new TestMedia();
         string chapters = Path.Combine(media.Root, "chapters.txt");
@@ -88,8 +88,12 @@ public sealed class EngineTests
             "-disposition:a:0", "default", "-disposition:a:1", "comment", "-metadata:s:s:0", "language=fra", "-disposition:s:0", "forced",
             path]);
 
-        MediaItem item = await new MediaProbeService(new FfmpegLocator()).ProbeMetadataOnlyAsync(path, CancellationToken.None);
+        MediaItem item = await new MediaProbeService(new FfmpegLocator()).ProbeAsync(path, CancellationToken.None);
+        Assert.NotNull(item.ThumbnailPath);
+        string[] thumbnail = TestMedia.Codecs(item.ThumbnailPath, "video");
+        File.Delete(item.ThumbnailPath);
 
+        Assert.Equal(["mjpeg"], thumbnail);
         Assert.Equal(Path.GetFullPath(path), item.SourceIdentity);
         Assert.InRange(item.Duration.TotalSeconds, 1.9, 2.2);
         Assert.True(item.HasVideo && item.HasAudio);
