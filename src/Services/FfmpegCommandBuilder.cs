@@ -372,7 +372,7 @@ public static partial class FfmpegCommandBuilder
                 video.Add($"pad={canvasWidth}:{canvasHeight}:(ow-iw)/2:(oh-ih)/2:color=black");
                 video.Add("setsar=1");
                 video.Add("fps=" + canvasFrameRate.ToString("0.###", CultureInfo.InvariantCulture));
-                video.Add("format=yuv420p");
+                video.Add(preserveHdr ? "format=yuv420p10le" : "format=yuv420p");
                 video.Add("setpts=PTS-STARTPTS");
                 if (watermarkInputIndices[i] is int watermarkIndex)
                 {
@@ -558,6 +558,8 @@ public static partial class FfmpegCommandBuilder
         }
         if (settings.Resolution != "Same as source" || settings.FrameRate != "Same as source")
             return new LosslessJoinDecision(false, L("resolution or frame-rate conversion was requested"));
+        if (settings.RateMode != EncodingRateMode.Quality)
+            return new LosslessJoinDecision(false, L("a video bitrate or target size was requested"));
         if (items.Any(item => item.TrimStart is not null || item.TrimEnd is not null ||
                               item.Segments.Count > 0 || item.Rotation != Rotation.None ||
                               item.CropLeft + item.CropTop + item.CropRight + item.CropBottom > 0 ||

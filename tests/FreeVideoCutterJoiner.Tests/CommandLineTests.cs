@@ -94,13 +94,15 @@ public sealed class CommandLineTests
     [InlineData("auto", "Joined video lossless.mp4")]
     [InlineData("lossless", "Joined video lossless.mp4")]
     [InlineData("encode", "Joined video.mp4")]
-    public async Task Convert_JoinWithEachStrategyOnCompatibleClips(string strategy, string expected)
+    [InlineData("auto", "Joined video.mp4", "--rate-mode", "bitrate", "--video-bitrate", "300", "--two-pass")]
+    [InlineData("auto", "Joined audio.mp3", "--preset", "mp3")]
+    public async Task Convert_JoinWithEachStrategyOnCompatibleClips(string strategy, string expected, params string[] options)
     {
         using var media = new TestMedia();
         string first = media.Clip("first.mp4");
         string second = media.Clip("second.mp4", seconds: 1);
 
-        Assert.Equal(0, await Convert(media, "--input", first, "--input", second, "--join", "--join-strategy", strategy));
+        Assert.Equal(0, await Convert(media, ["--input", first, "--input", second, "--join", "--join-strategy", strategy, .. options]));
 
         Assert.Equal([expected], Outputs(Report(media)));
         Assert.Equal([expected], MediaFiles(media));
