@@ -229,7 +229,7 @@ public partial class EditMediaDialog : Window
         {
             NoVideoPanel.Visibility = Visibility.Visible;
             ShowBusy(T("Opening audio preview"));
-            OpenMediaSource(new PreviewSource(_item.FilePath, false, T("Audio preview")));
+            OpenMediaSource(new PreviewSource(_item.FilePath, false, _previewDescription = T("Audio preview")));
             return;
         }
         await PrepareAndOpenPreviewAsync(false);
@@ -699,7 +699,7 @@ public partial class EditMediaDialog : Window
         else if (e.Key == Key.I && Keyboard.FocusedElement is not TextBox) { SetStart_Click(sender, e); e.Handled = true; }
         else if (e.Key == Key.O && Keyboard.FocusedElement is not TextBox) { SetEnd_Click(sender, e); e.Handled = true; }
         else if (e.Key == Key.S && Keyboard.FocusedElement is not TextBox) { AddSegment_Click(sender, e); e.Handled = true; }
-        else if (e.Key == Key.Delete && Keyboard.FocusedElement is not TextBox) { DeleteSegment_Click(sender, e); e.Handled = true; }
+        else if (e.Key == Key.Delete && Keyboard.FocusedElement is not TextBox && !ChapterGrid.IsKeyboardFocusWithin) { DeleteSegment_Click(sender, e); e.Handled = true; }
     }
 
     private void EditorControl_PreviewMouseDown(object sender, MouseButtonEventArgs e)
