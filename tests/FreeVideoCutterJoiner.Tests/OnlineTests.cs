@@ -58,6 +58,7 @@ public sealed class OnlineTestServer : IDisposable
             HttpListenerContext context;
             try { context = await _listener.GetContextAsync(); }
             catch { return; }
+            if (context.Request.Url!.AbsolutePath == "/slow.html") continue; // never answered: a lookup that hangs
             using var response = context.Response;
             if (!_files.TryGetValue(context.Request.Url!.AbsolutePath.TrimStart('/'), out var file))
             {
@@ -140,6 +141,18 @@ public sealed class OnlineTests(OnlineTestServer server) : IClassFixture<OnlineT
         Assert.Equal([server.Root + "clip.mp4", server.Root + "clip2.mp4"], build.Sources.Select(source => source.Url));
         Assert.Equal((0, 2), (build.UnavailableItems, build.TotalItems));
         Assert.All(build.Sources, source => Assert.True(source.HasVideo && source.HasAudio));
+    }
+
+    [Fact]
+    public async Task LinkLookup_StopsWhenCancelled()
+    {
+        using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(3));
+        var watch = Stopwatch.StartNew();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => OnlineInputSelection.GetPlaylistSourcesAsync(
+            server.Root + "slow.html", new OnlineSourceQualitySnapshot(false), cancellation.Token));
+
+        Assert.InRange(watch.Elapsed.TotalSeconds, 0, 12);
     }
 
     [Fact]

@@ -84,7 +84,7 @@ public sealed class YtDlpUpdateService
                 if (parts.Length == 2 && parts[0].Length == 64 && parts[1].TrimStart('*') == AssetName) expected = parts[0];
             }
             if (expected is null)
-                throw new InvalidDataException("The yt-dlp release does not list a SHA-256 sum for " + AssetName + ".");
+                throw new InvalidDataException(LocalizationService.Current.Text("The yt-dlp release does not list a SHA-256 sum for {0}.", AssetName));
 
             Directory.CreateDirectory(UpdateDirectory);
             var target = Path.Combine(UpdateDirectory, AssetName);
@@ -108,7 +108,7 @@ public sealed class YtDlpUpdateService
                     }
                 }
                 if (!ToolIntegrityVerifier.VerifyFile(temporary, expected))
-                    throw new InvalidDataException("The downloaded yt-dlp does not match the release's SHA-256 sum. The update was refused.");
+                    throw new InvalidDataException(LocalizationService.Current.Text("The downloaded yt-dlp does not match the release's SHA-256 sum. The update was refused."));
                 if (!OperatingSystem.IsWindows())
                     File.SetUnixFileMode(temporary, File.GetUnixFileMode(temporary) | UnixFileMode.UserExecute);
                 File.Move(temporary, target, overwrite: true);
@@ -164,7 +164,7 @@ public sealed class YtDlpUpdateService
                 sumsUrl = asset.GetProperty("browser_download_url").GetString();
         }
         if (downloadUrl is null || sumsUrl is null)
-            throw new InvalidDataException("The yt-dlp release does not contain " + AssetName + " and its SHA-256 sums.");
+            throw new InvalidDataException(LocalizationService.Current.Text("The yt-dlp release does not contain {0} and its SHA-256 sums.", AssetName));
         return new YtDlpRelease(
             root.GetProperty("tag_name").GetString() ?? string.Empty,
             root.TryGetProperty("published_at", out var published) && published.TryGetDateTimeOffset(out var date) ? date : DateTimeOffset.MinValue,
