@@ -175,6 +175,7 @@ public sealed class MediaItem : INotifyPropertyChanged
 
     public void ClearPreparedLocalPath(bool deleteFile)
     {
+        if (deleteFile && HasPreparedLocalSource) File.Delete(FilePath);
         _isPreparingLocalSource = false;
         OnPropertyChanged(nameof(CanEditSource));
     }
