@@ -128,6 +128,11 @@ public static partial class FfmpegCommandBuilder
             AddPreservedAuxiliaryStreams(arguments, settings, preset.Extension, subtitleTracks);
         }
         AddEmbeddedSubtitleTrack(arguments, item, preset.Extension, subtitleInput, subtitleTracks.Count);
+        if (subtitleInput is not null && duration > TimeSpan.Zero)
+        {
+            // The subtitle input is read whole: keep only the cues inside the kept range, and the file that long.
+            arguments.AddRange(["-ss", "0", "-t", FormatTime(duration)]);
+        }
 
         if (videoOutput)
         {

@@ -963,7 +963,11 @@ public static partial class FfmpegCommandBuilder
 
         if (item.BurnSubtitles && !string.IsNullOrWhiteSpace(item.SubtitlePath))
         {
+            // The input is opened at the trim start, so frame times restart at 0: draw the cues at the source's times.
+            string subtitleStart = FormatTime(item.TrimStart ?? TimeSpan.Zero);
+            filters.Add($"setpts=PTS+{subtitleStart}/TB");
             filters.Add("subtitles=filename='" + EscapeSubtitlePath(item.SubtitlePath) + "'");
+            filters.Add($"setpts=PTS-{subtitleStart}/TB");
         }
 
         TimeSpan trimmedDuration = (item.TrimEnd ?? item.Duration) - (item.TrimStart ?? TimeSpan.Zero);
@@ -1396,6 +1400,11 @@ public static partial class FfmpegCommandBuilder
         string language = SanitizeMetadataValue(item.SubtitleLanguage, 32) ?? "und";
         string? title = SanitizeMetadataValue(item.SubtitleTitle, 256);
         string titleField = containerExtension is ".mp4" or ".m4v" or ".mov" ? "handler_name" : "title";
+        if (titleField == "handler_name" && language.Length != 3)
+        {
+            // The MP4/MOV muxers keep only three-letter (ISO 639-2) codes.
+            language = CultureInfo.GetCultureInfo(language).ThreeLetterISOLanguageName;
+        }
         arguments.AddRange([
             $"-metadata:s:s:{outputSubtitleIndex}", "language=" + language
         ]);

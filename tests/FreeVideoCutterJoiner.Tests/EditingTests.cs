@@ -238,29 +238,42 @@ public sealed class EditingTests : IDisposable
     }
 
     [Fact]
-    public async Task Conversion_BurnsSubtitlesIntoThePicture_OrAddsThemAsASoftTrack()
+    public async Task Conversion_BurnsSubtitlesIntoThePicture_OrAddsThemAsASoftTrack_OnATrimmedClip()
     {
         var source = Path.Combine(_directory, "black.mp4");
         Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "color=black:size=320x240:rate=10:duration=3", "-f", "lavfi", "-i", "sine=duration=3",
             "-c:v", "libx264", "-preset", "ultrafast", "-c:a", "aac", source);
         var srt = Path.Combine(_directory, "white.srt");
-        File.WriteAllText(srt, "1\n00:00:01,000 --> 00:00:02,500\nHELLO HELLO\n");
+        File.WriteAllText(srt, "1\n00:00:00,300 --> 00:00:00,800\nHELLO HELLO\n\n2\n00:00:01,500 --> 00:00:02,500\nHELLO HELLO\n");
+        async Task<MediaItem> Trimmed()
+        {
+            var item = await ProbeAsync(source);
+            (item.TrimStart, item.TrimEnd, item.SubtitlePath) = (S(1), S(3), srt);
+            return item;
+        }
 
-        var burned = await ProbeAsync(source);
-        burned.SubtitlePath = srt;
+        var burned = await Trimmed();
         burned.BurnSubtitles = true;
         var burnedOutput = await ConvertAsync(burned, "mp4-h264");
-        var soft = await ProbeAsync(source);
-        soft.SubtitlePath = srt;
+        var soft = await Trimmed();
         soft.SubtitleLanguage = "fra";
         soft.SubtitleTitle = "Français";
         var softOutput = await ConvertAsync(soft, "mkv-h264");
+        var softMp4 = await Trimmed();
+        softMp4.SubtitleLanguage = "en";
+        var softMp4Output = await ConvertAsync(softMp4, "mp4-h264");
 
         Assert.Equal("video\naudio", Probe(burnedOutput, "stream=codec_type"));
-        Assert.True(BrightestLuma(burnedOutput, 1.5) > 150);
+        Assert.True(BrightestLuma(burnedOutput, 1.0) > 150);
         Assert.True(BrightestLuma(burnedOutput, 0.3) < 40);
         Assert.Equal("subrip,fra,Français", Probe(softOutput, "stream=codec_name:stream_tags=language,title").Split('\n').Last().Trim());
-        Assert.True(BrightestLuma(softOutput, 1.5) < 40);
+        Assert.True(BrightestLuma(softOutput, 1.0) < 40);
+        var cueStart = double.Parse(Run("ffprobe", "-v", "error", "-select_streams", "s", "-show_entries", "packet=pts_time", "-of", "csv=p=0", softOutput),
+            System.Globalization.CultureInfo.InvariantCulture);
+        Assert.InRange(cueStart, 0.45, 0.6);
+        Assert.All(new[] { softOutput, softMp4Output }, output => Assert.InRange(double.Parse(Probe(output, "format=duration"),
+            System.Globalization.CultureInfo.InvariantCulture), 1.9, 2.15));
+        Assert.Equal("mov_text,eng", Probe(softMp4Output, "stream=codec_name:stream_tags=language").Split('\n').Last().Trim());
     }
 
     [Fact]

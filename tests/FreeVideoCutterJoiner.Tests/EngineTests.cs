@@ -110,7 +110,7 @@ public sealed class EngineTests
     }
 
     [Fact]
-    public async Task ConvertBatchAsync_GivesOneOutputPerKeptSegment()
+    public async Task ConvertBatchAsync_GivesOneOutputPerKeptSegment_AndConvertJoinedAsync_JoinsTheKeptSegments()
     {
         using var media = new TestMedia();
         var locator = new FfmpegLocator();
@@ -128,6 +128,13 @@ public sealed class EngineTests
         Assert.Equal(2, Directory.GetFiles(media.Output).Length);
         ConversionResult aggregate = ConversionService.AggregateSegmentResults(item, media.Output, results);
         Assert.Equal((true, media.Output), (aggregate.Success, aggregate.OutputPath));
+
+        MediaItem other = await new MediaProbeService(locator).ProbeMetadataOnlyAsync(media.Clip("other.mp4"), CancellationToken.None);
+        ConversionResult joined = await new ConversionService(locator)
+            .ConvertJoinedAsync([item, other], Settings("mkv-h264", media.Output), HardwareCapabilities.None, CancellationToken.None);
+        Assert.True(joined.Success, joined.DiagnosticLog);
+        Assert.InRange(double.Parse(TestMedia.Probe(joined.OutputPath!).GetProperty("format").GetProperty("duration").GetString()!,
+            System.Globalization.CultureInfo.InvariantCulture), 3.9, 4.2);
     }
 
     [Fact]
