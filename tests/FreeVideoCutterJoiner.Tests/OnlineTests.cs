@@ -9,7 +9,7 @@ using Xunit;
 
 namespace FreeVideoConverter.Tests;
 
-/// <summary>A web site on 127.0.0.1: a generated clip, a page with two videos and a yt-dlp release feed.</summary>
+/// <summary>A web site on 127.0.0.1: a generated clip, a page with two videos and an audio-only link, and a yt-dlp release feed.</summary>
 public sealed class OnlineTestServer : IDisposable
 {
     private readonly HttpListener _listener = new();
@@ -23,7 +23,11 @@ public sealed class OnlineTestServer : IDisposable
                    ["-v", "error", "-f", "lavfi", "-i", "testsrc=size=160x120:rate=10", "-f", "lavfi", "-i", "sine",
                     "-t", "2", "-pix_fmt", "yuv420p", clip]))
             ffmpeg.WaitForExit();
+        var tone = Path.Combine(folder, "tone.m4a");
+        using (var ffmpeg = Process.Start(new FfmpegLocator().FfmpegPath, ["-v", "error", "-f", "lavfi", "-i", "sine", "-t", "2", tone]))
+            ffmpeg.WaitForExit();
         var video = File.ReadAllBytes(clip);
+        var audio = File.ReadAllBytes(tone);
         Directory.Delete(folder, true);
 
         var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -32,8 +36,9 @@ public sealed class OnlineTestServer : IDisposable
         probe.Stop();
         _files["clip.mp4"] = ("video/mp4", video);
         _files["clip2.mp4"] = ("video/mp4", video);
+        _files["tone.m4a"] = ("audio/mp4", audio);
         _files["page.html"] = ("text/html", Encoding.UTF8.GetBytes(
-            "<html><body><video src=\"clip.mp4\"></video><video src=\"clip2.mp4\"></video></body></html>"));
+            "<html><body><video src=\"clip.mp4\"></video><audio src=\"tone.m4a\"></audio><video src=\"clip2.mp4\"></video></body></html>"));
         var update = Encoding.UTF8.GetBytes("#!/bin/sh\necho 2099.01.01\n");
         _files["yt-dlp.exe"] = ("application/octet-stream", update);
         // The sums list a hash of other bytes: an update that must be refused.
@@ -130,7 +135,7 @@ public sealed class OnlineTests(OnlineTestServer server) : IClassFixture<OnlineT
     }
 
     [Fact]
-    public async Task PageWithTwoVideos_ReadsAsAPlaylistOfTwo()
+    public async Task PageWithTwoVideosAndAnAudioLink_ReadsAsAPlaylistOfTwoAndOneUnavailable()
     {
         var page = server.Root + "page.html";
 
@@ -139,7 +144,7 @@ public sealed class OnlineTests(OnlineTestServer server) : IClassFixture<OnlineT
 
         Assert.Equal("page-1", preview.Id);
         Assert.Equal([server.Root + "clip.mp4", server.Root + "clip2.mp4"], build.Sources.Select(source => source.Url));
-        Assert.Equal((0, 2), (build.UnavailableItems, build.TotalItems));
+        Assert.Equal((1, 3), (build.UnavailableItems, build.TotalItems));
         Assert.All(build.Sources, source => Assert.True(source.HasVideo && source.HasAudio));
     }
 

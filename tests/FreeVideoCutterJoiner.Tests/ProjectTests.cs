@@ -208,6 +208,11 @@ public sealed class ProjectTests : IDisposable
             Assert.NotSame(source.JobOptions, target.JobOptions);
             Assert.Equal(("mov-h264", 18), (target.JobOptions!.PresetId, target.JobOptions.Quality));
         });
+
+        source.AudioTracks.Add(new MediaTrackMetadata("eng", "Main", true, true, false, false, false, false, false) { Codec = "aac" });
+        video.AudioTracks.Add(new MediaTrackMetadata(null, null, false, false, false, false, false, false, false) { Codec = "mp3" });
+        Assert.Equal(new BatchEditResult(2, 0, 1), BatchEditService.Apply(source, [video, audio], new BatchEditOptions { Tracks = true }));
+        Assert.Equal(source.AudioTracks[0] with { Codec = "mp3" }, video.AudioTracks.Single());
     }
 
     [Fact]

@@ -135,7 +135,7 @@ public static class OnlineInputSelection
                 throw;
             }
             catch (Exception exception) when (
-                exception is IOException or InvalidOperationException or OnlineDownloadException or ArgumentException)
+                exception is IOException or InvalidDataException or InvalidOperationException or OnlineDownloadException or ArgumentException)
             {
                 unavailable++;
             }

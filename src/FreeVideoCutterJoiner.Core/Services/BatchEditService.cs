@@ -126,8 +126,8 @@ public static class BatchEditService
             : TimeSpan.FromTicks(Math.Clamp(value.Value.Ticks, 0, duration.Ticks));
     private static void ReplaceTracks(List<MediaTrackMetadata> target, List<MediaTrackMetadata> source)
     {
-        target.Clear();
-        target.AddRange(source.Select(track => track with { }));
+        // Keep each target's detected codec; the caller has checked that the track counts match.
+        for (int index = 0; index < target.Count; index++) target[index] = source[index] with { Codec = target[index].Codec };
     }
     private static JobConversionOptions? Clone(JobConversionOptions? source) => source is null ? null : new()
     {

@@ -1746,8 +1746,8 @@ public partial class EditMediaDialog : Window
     private static TimeSpan? ParseOptionalTime(string? text, string field)
     {
         if (string.IsNullOrWhiteSpace(text)) return null;
-        if (TimeSpan.TryParse(text.Trim(), CultureInfo.InvariantCulture, out TimeSpan value)) return value;
         if (double.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds)) return TimeSpan.FromSeconds(seconds);
+        if (TimeSpan.TryParse(text.Trim(), CultureInfo.InvariantCulture, out TimeSpan value)) return value;
         throw new FormatException(T("The {0} time is not valid. Use hh:mm:ss.fff or seconds.", T(field)));
     }
     private static int ParseCrop(string? text, string field)

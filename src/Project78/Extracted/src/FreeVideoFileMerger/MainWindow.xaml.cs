@@ -65,25 +65,7 @@ public partial class MainWindow : Window
         });
 
         var settings = CreateCurrentSettings(preset, sampleDirectory, false);
-        settings = new ConversionSettings
-        {
-            Preset = settings.Preset,
-            OutputDirectory = settings.OutputDirectory,
-            Resolution = settings.Resolution,
-            FrameRate = settings.FrameRate,
-            AudioBitrate = settings.AudioBitrate,
-            Quality = settings.Quality,
-            UseHardwareAcceleration = settings.UseHardwareAcceleration,
-            PreferredHardwareEncoder = settings.PreferredHardwareEncoder,
-            PreserveMetadata = settings.PreserveMetadata,
-            PreserveAllTracks = settings.PreserveAllTracks,
-            HdrHandling = settings.HdrHandling,
-            RateMode = settings.RateMode,
-            VideoBitrateKbps = settings.VideoBitrateKbps,
-            TargetSizeMb = settings.TargetSizeMb,
-            TwoPass = false,
-            JoinFiles = false
-        };
+        settings = FfmpegCommandBuilder.CreateSampleSettings(settings);
 
         _isConverting = true;
         _isJoinConversion = true;
