@@ -1400,7 +1400,7 @@ public static partial class FfmpegCommandBuilder
         string language = SanitizeMetadataValue(item.SubtitleLanguage, 32) ?? "und";
         string? title = SanitizeMetadataValue(item.SubtitleTitle, 256);
         string titleField = containerExtension is ".mp4" or ".m4v" or ".mov" ? "handler_name" : "title";
-        if (titleField == "handler_name" && language.Length != 3)
+        if (containerExtension is ".mp4" or ".m4v" or ".mov" && language.Length != 3)
         {
             // The MP4/MOV muxers keep only three-letter (ISO 639-2) codes.
             language = CultureInfo.GetCultureInfo(language).ThreeLetterISOLanguageName;
