@@ -93,7 +93,7 @@ public partial class WatchFolderWindow : Window
         if (!_running || _watcher is null) return;
         try
         {
-            var option = _watcher.IncludeSubdirectories ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
+            var option = new EnumerationOptions { RecurseSubdirectories = _watcher.IncludeSubdirectories, IgnoreInaccessible = true, AttributesToSkip = 0 };
             foreach (var path in Directory.EnumerateFiles(_watcher.Path, "*", option)) QueuePath(path);
         }
         catch { }

@@ -442,7 +442,7 @@ public partial class MainWindow : Window
             return;
 
         var originalCanJoin = _mediaItems.Count > 1 && preset.CanJoin;
-        var canJoin = Keyboard.Modifiers.HasFlag(ModifierKeys.Control) && originalCanJoin;
+        var canJoin = _joinMode && originalCanJoin;
         var item = _mediaItems[0];
         if (_joinMode && _mediaItems.Count > 0)
         {

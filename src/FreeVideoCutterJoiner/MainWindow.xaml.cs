@@ -203,9 +203,12 @@ public partial class MainWindow : Window
             unownedPreparedItems = await _discTitleAdapter.CreateMediaItemsAsync(
                 picker.SelectedQueueItems, prepareProgress, cancellation.Token);
             int added = 0;
-            foreach (var item in unownedPreparedItems)
+            var unhandledItems = unownedPreparedItems.ToList();
+            unownedPreparedItems = unhandledItems;
+            foreach (var item in unhandledItems.ToArray())
             {
                 cancellation.Token.ThrowIfCancellationRequested();
+                unhandledItems.Remove(item);
                 if (_knownPaths.Add(item.SourceIdentity)) { _mediaItems.Add(item); added++; }
                 else await _discTitleAdapter.ReleaseAsync(item);
             }

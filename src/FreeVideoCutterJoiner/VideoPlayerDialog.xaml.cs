@@ -106,8 +106,11 @@ public partial class VideoPlayerDialog : Window
 
     private void UpdatePosition(double seconds)
     {
-        PositionText.Text = TimeSpan.FromSeconds(seconds).ToString(@"mm\:ss") + " / " + TimeSpan.FromSeconds(_duration).ToString(@"mm\:ss");
+        PositionText.Text = FormatPosition(seconds) + " / " + FormatPosition(_duration);
     }
+
+    private static string FormatPosition(double seconds) =>
+        seconds >= 3600 ? $"{(int)(seconds / 3600)}:{TimeSpan.FromSeconds(seconds):mm\\:ss}" : TimeSpan.FromSeconds(seconds).ToString(@"mm\:ss");
 
     private void UpdatePlayButton() => PlayPauseButton.Content = T(_isPlaying ? "Pause" : "Play");
 

@@ -1403,7 +1403,9 @@ public static partial class FfmpegCommandBuilder
         if (containerExtension is ".mp4" or ".m4v" or ".mov" && language.Length != 3)
         {
             // The MP4/MOV muxers keep only three-letter (ISO 639-2) codes.
-            language = CultureInfo.GetCultureInfo(language).ThreeLetterISOLanguageName;
+            try { language = CultureInfo.GetCultureInfo(language).ThreeLetterISOLanguageName; }
+            catch (CultureNotFoundException) { language = string.Empty; }
+            if (language.Length != 3) language = "und";
         }
         arguments.AddRange([
             $"-metadata:s:s:{outputSubtitleIndex}", "language=" + language
@@ -1701,7 +1703,7 @@ public static partial class FfmpegCommandBuilder
         string value = Path.GetFullPath(path).Replace("\\", "/");
         return value
             .Replace(":", "\\:", StringComparison.Ordinal)
-            .Replace("'", "\\'", StringComparison.Ordinal)
+            .Replace("'", "'\\\\\\''", StringComparison.Ordinal)
             .Replace("[", "\\[", StringComparison.Ordinal)
             .Replace("]", "\\]", StringComparison.Ordinal);
     }

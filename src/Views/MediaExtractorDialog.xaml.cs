@@ -67,7 +67,8 @@ public partial class MediaExtractorDialog : Window
         try
         {
             SetWorking(true, L("Analyzing media tracks…"));
-            var tracks = await _service.ProbeExtractableStreamsAsync(_item.FilePath, _lifetime.Token);
+            _operationCancellation = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+            var tracks = await _service.ProbeExtractableStreamsAsync(_item.FilePath, _operationCancellation.Token);
             foreach (var track in tracks)
             {
                 track.IsSelected = track.IsDefault || tracks.Count(candidate => candidate.Kind == track.Kind) == 1;
@@ -81,12 +82,18 @@ public partial class MediaExtractorDialog : Window
         {
             return;
         }
+        catch (OperationCanceledException)
+        {
+            StatusText.Text = L("Cancelled");
+        }
         catch (Exception ex)
         {
             ShowError("The media tracks could not be analyzed.", ex);
         }
         finally
         {
+            _operationCancellation?.Dispose();
+            _operationCancellation = null;
             SetWorking(false);
         }
     }

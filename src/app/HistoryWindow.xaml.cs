@@ -20,9 +20,11 @@ namespace FreeVideoConverter
             _service = service ?? new ConversionHistoryService(null);
             InitializeComponent();
             DataContext = this;
-            try { _entries = _service.Load(); } catch (Exception exception) { _entries = new(); CountText.Text = exception.Message; }
+            string? loadError = null;
+            try { _entries = _service.Load(); } catch (Exception exception) { _entries = new(); loadError = exception.Message; }
             RefreshFilter();
             ApplyLocalization();
+            if (loadError != null) CountText.Text = loadError;
         }
 
         public void ApplyLocalization()

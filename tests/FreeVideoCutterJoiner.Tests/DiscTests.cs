@@ -48,6 +48,16 @@ public sealed class DiscTests : IDisposable
         var scan = await new DiscSourceImportService().ScanAsync(result.DvdFolder!, AllTitles);
         Assert.Equal(DiscSourceKind.DvdVideo, scan.Kind);
         Assert.Equal(2, scan.Titles.Count);
+        Assert.Equal(("ac3", 0x80), (scan.Titles[0].AudioTracks.Single().Codec, scan.Titles[0].AudioTracks.Single().StreamId ?? 0));
+
+        // An LPCM audio stream (coding mode 4 in the title set's audio attributes) has its own stream-id range.
+        var titleSetCopy = Directory.CreateDirectory(Path.Combine(_root, "lpcm", "VIDEO_TS")).FullName;
+        foreach (var file in Directory.GetFiles(Path.Combine(result.DvdFolder!, "VIDEO_TS"))) File.Copy(file, Path.Combine(titleSetCopy, Path.GetFileName(file)));
+        var ifo = File.ReadAllBytes(Path.Combine(titleSetCopy, "VTS_01_0.IFO"));
+        ifo[0x204] = (byte)((ifo[0x204] & 0x1F) | (4 << 5));
+        File.WriteAllBytes(Path.Combine(titleSetCopy, "VTS_01_0.IFO"), ifo);
+        var lpcm = (await new DiscSourceImportService().ScanAsync(Path.GetDirectoryName(titleSetCopy)!, AllTitles)).Titles[0].AudioTracks.Single();
+        Assert.Equal(("pcm-dvd", 0xA0), (lpcm.Codec, lpcm.StreamId ?? 0));
 
         var queue = DiscSourceSelection.CreateQueueItems(scan, [scan.Titles[1].Id]);
         var adapter = new DiscTitleMediaItemAdapter(locator, Path.Combine(_root, "work"));

@@ -243,7 +243,7 @@ public sealed class EditingTests : IDisposable
         var source = Path.Combine(_directory, "black.mp4");
         Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "color=black:size=320x240:rate=10:duration=3", "-f", "lavfi", "-i", "sine=duration=3",
             "-c:v", "libx264", "-preset", "ultrafast", "-c:a", "aac", source);
-        var srt = Path.Combine(_directory, "white.srt");
+        var srt = Path.Combine(_directory, "it's white.srt");
         File.WriteAllText(srt, "1\n00:00:00,300 --> 00:00:00,800\nHELLO HELLO\n\n2\n00:00:01,500 --> 00:00:02,500\nHELLO HELLO\n");
         async Task<MediaItem> Trimmed()
         {
@@ -262,6 +262,8 @@ public sealed class EditingTests : IDisposable
         var softMp4 = await Trimmed();
         softMp4.SubtitleLanguage = "en";
         var softMp4Output = await ConvertAsync(softMp4, "mp4-h264");
+        softMp4.SubtitleLanguage = "x";
+        Assert.Contains("language=und", FfmpegCommandBuilder.Build(softMp4, new ConversionSettings { Preset = PresetCatalog.All[0], OutputDirectory = _directory }, HardwareCapabilities.None).Arguments);
 
         Assert.Equal("video\naudio", Probe(burnedOutput, "stream=codec_type"));
         Assert.True(BrightestLuma(burnedOutput, 1.0) > 150);

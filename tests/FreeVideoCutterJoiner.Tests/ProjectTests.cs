@@ -220,13 +220,15 @@ public sealed class ProjectTests : IDisposable
     {
         var history = new ConversionHistoryService(PathOf("conversion-history.json"));
         var item = new MediaItem { FilePath = PathOf("holiday, part 1.mp4") };
-        var settings = new ConversionSettings { Preset = Preset("mp4-h264"), OutputDirectory = _directory };
+        var settings = new ConversionSettings { Preset = Preset("mp4-h264"), OutputDirectory = _directory, PreferredHardwareEncoder = "NVIDIA NVENC", TargetSizeTolerancePercent = 10, TargetSizeMaximumAttempts = 2 };
         history.Append(ConversionHistoryService.Create([item], settings, new ConversionResult(item, true, PathOf("out.mp4"), null, "log"), false));
         history.Append(ConversionHistoryService.Create([item], settings, new ConversionResult(item, false, null, "Encoder \"x\" stopped", "log"), true));
 
         var entries = history.Load();
         Assert.Equal([false, true], entries.Select(entry => entry.Success));
         Assert.Equal(("holiday, part 1.mp4", "mp4-h264"), (entries[1].InputText, entries[1].JobOptions!.PresetId));
+        var rebuilt = entries[1].JobOptions!.ToSettings();
+        Assert.Equal(("NVIDIA NVENC", 10d, 2), (rebuilt.PreferredHardwareEncoder, rebuilt.TargetSizeTolerancePercent, rebuilt.TargetSizeMaximumAttempts));
 
         ConversionHistoryService.ExportCsv(PathOf("history.csv"), entries);
         var lines = File.ReadAllLines(PathOf("history.csv"));

@@ -18,7 +18,7 @@ public static class ChapterTimelineService
         {
             MediaChapter chapter = ordered[i];
             if (chapter.Start < TimeSpan.Zero || chapter.End <= chapter.Start
-                || chapter.End > duration + TimeSpan.FromMilliseconds(250))
+                || (duration > TimeSpan.Zero && chapter.End > duration + TimeSpan.FromMilliseconds(250)))
             {
                 error = "One or more chapters are outside the media duration.";
                 return false;

@@ -179,7 +179,9 @@ public sealed class BluRayAuthoringService
     {
         Directory.CreateDirectory(outputDirectory);
         var requiredBytes = GetPreparedBytes(preparedFolder, preparedIso);
-        var free = new DriveInfo(Path.GetPathRoot(outputDirectory) ?? throw new IOException(T("The output drive could not be determined."))).AvailableFreeSpace;
+        var outputRoot = Path.GetPathRoot(outputDirectory) ?? throw new IOException(T("The output drive could not be determined."));
+        // A network share (UNC root) has no drive letter for DriveInfo; copying there reports a full share itself.
+        var free = outputRoot.StartsWith(@"\\", StringComparison.Ordinal) ? long.MaxValue : new DriveInfo(outputRoot).AvailableFreeSpace;
         if (free < requiredBytes + 64L * 1024 * 1024)
         {
             throw new IOException(T("The output drive has too little free space to safely create both Blu-ray outputs."));
@@ -344,7 +346,9 @@ public sealed class BluRayAuthoringService
 
     private static void EnsureReadyOutput(string outputDirectory)
     {
-        var root = new DriveInfo(Path.GetPathRoot(outputDirectory) ?? throw new IOException(T("The output drive could not be determined.")));
+        var rootPath = Path.GetPathRoot(outputDirectory) ?? throw new IOException(T("The output drive could not be determined."));
+        if (rootPath.StartsWith(@"\\", StringComparison.Ordinal)) return;
+        var root = new DriveInfo(rootPath);
         if (!root.IsReady) throw new IOException(T("The output drive is not ready."));
     }
 

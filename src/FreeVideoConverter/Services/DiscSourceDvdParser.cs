@@ -27,7 +27,7 @@ internal static class DiscSourceDvdParser
         catch (Exception exception) when (exception is InvalidDataException or IOException) { throw InvalidControl(managerPath, exception); }
         IReadOnlyList<DvdGlobalTitle> globalTitles;
         try { globalTitles = ReadGlobalTitles(manager); }
-        catch (InvalidDataException exception) { throw InvalidControl(managerPath, exception); }
+        catch (Exception exception) when (exception is InvalidDataException or OverflowException) { throw InvalidControl(managerPath, exception); }
         if (globalTitles.Count == 0)
             throw new DiscSourceException(DiscSourceErrorCode.NoTitles, "The DVD title table contains no titles.", managerPath);
 
@@ -220,7 +220,8 @@ internal static class DiscSourceDvdParser
             DiscSourceUtilities.Ensure(data, offset, 8);
             string codec = (data[offset] >> 5 & 0x07) switch { 0 => "ac3", 2 => "mp1", 3 => "mp2", 4 => "pcm-dvd", 6 => "dts", _ => "dvd-audio" };
             string? language = Language2(data[offset + 2], data[offset + 3]);
-            result.Add(new DiscSourceTrack(DiscSourceTrackKind.Audio, index, 0x80 + index, codec, language, index == 0, false, false, (data[offset + 1] & 7) + 1, null));
+            int streamIdBase = codec switch { "dts" => 0x88, "pcm-dvd" => 0xA0, "mp1" or "mp2" => 0xC0, _ => 0x80 };
+            result.Add(new DiscSourceTrack(DiscSourceTrackKind.Audio, index, streamIdBase + index, codec, language, index == 0, false, false, (data[offset + 1] & 7) + 1, null));
         }
         int subtitleCount = Math.Min(32, (int)DiscSourceUtilities.U16(data, 0x254));
         for (int index = 0; index < subtitleCount; index++)

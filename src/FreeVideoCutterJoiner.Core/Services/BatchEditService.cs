@@ -133,7 +133,9 @@ public static class BatchEditService
     {
         PresetId = source.PresetId, OutputDirectory = source.OutputDirectory, Resolution = source.Resolution, FrameRate = source.FrameRate,
         Quality = source.Quality, AudioBitrate = source.AudioBitrate, UseHardwareAcceleration = source.UseHardwareAcceleration,
+        PreferredHardwareEncoder = source.PreferredHardwareEncoder,
         PreserveMetadata = source.PreserveMetadata, PreserveAllTracks = source.PreserveAllTracks, HdrHandling = source.HdrHandling,
-        RateMode = source.RateMode, VideoBitrateKbps = source.VideoBitrateKbps, TargetSizeMb = source.TargetSizeMb, TwoPass = source.TwoPass
+        RateMode = source.RateMode, VideoBitrateKbps = source.VideoBitrateKbps, TargetSizeMb = source.TargetSizeMb, TwoPass = source.TwoPass,
+        TargetSizeTolerancePercent = source.TargetSizeTolerancePercent, TargetSizeMaximumAttempts = source.TargetSizeMaximumAttempts
     };
 }

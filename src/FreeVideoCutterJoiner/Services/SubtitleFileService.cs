@@ -85,7 +85,7 @@ public sealed partial class SubtitleFileService
             var timingIndex = Array.FindIndex(lines, line => line.Contains("-->", StringComparison.Ordinal));
             if (timingIndex < 0) throw new InvalidDataException("A SubRip cue is missing its time range.");
             var parts = lines[timingIndex].Split("-->", StringSplitOptions.TrimEntries);
-            if (parts.Length != 2 || !TryParseSrtTime(parts[0], out var start) || !TryParseSrtTime(parts[1].Split(' ', StringSplitOptions.RemoveEmptyEntries)[0], out var end))
+            if (parts.Length != 2 || !TryParseSrtTime(parts[0], out var start) || !TryParseSrtTime(parts[1].Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? string.Empty, out var end))
                 throw new InvalidDataException("A SubRip cue contains an invalid time range.");
             var text = string.Join(Environment.NewLine, lines.Skip(timingIndex + 1));
             document.Cues.Add(new SubtitleCue { Start = start, End = end, Text = text });
@@ -215,7 +215,7 @@ public sealed partial class SubtitleFileService
     private static int ParseInt(string value) => int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsed) ? parsed : 0;
     private static string EscapeAssField(string value) => value.Replace(',', ' ').Replace("\r", " ").Replace("\n", " ");
     private static string EscapeAssText(string value) => NormalizeLines(value).Replace("\\", "\\\\", StringComparison.Ordinal).Replace("{", "\\{", StringComparison.Ordinal).Replace("}", "\\}", StringComparison.Ordinal).Replace("\n", "\\N", StringComparison.Ordinal);
-    private static string UnescapeAssText(string value) => value.Replace("\\N", Environment.NewLine, StringComparison.OrdinalIgnoreCase).Replace("\\h", " ", StringComparison.OrdinalIgnoreCase).Replace("\\{", "{", StringComparison.Ordinal).Replace("\\}", "}", StringComparison.Ordinal).Replace("\\\\", "\\", StringComparison.Ordinal);
+    private static string UnescapeAssText(string value) => Regex.Replace(value, @"\\([Nn]|[Hh]|[{}\\])", match => match.Groups[1].Value switch { "N" or "n" => Environment.NewLine, "H" or "h" => " ", var escaped => escaped });
 
     private static string ToAssColor(string rgb)
     {

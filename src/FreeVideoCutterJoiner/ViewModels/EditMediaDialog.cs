@@ -1446,7 +1446,7 @@ public partial class EditMediaDialog : Window
         };
         if (dialog.ShowDialog(this) == true)
         {
-            ReleasePendingSubtitleCandidate();
+            // The studio's candidate stays pending: Undo may bring its path back, and closing releases it.
             SubtitleText.Text = dialog.FileName;
         }
     }
@@ -1742,7 +1742,7 @@ public partial class EditMediaDialog : Window
         return image;
     }
 
-    private static string FormatTime(TimeSpan value) => value.ToString(value.TotalHours >= 100 ? @"d\.hh\:mm\:ss\.fff" : @"hh\:mm\:ss\.fff");
+    private static string FormatTime(TimeSpan value) => value.ToString(value.TotalHours >= 24 ? @"d\.hh\:mm\:ss\.fff" : @"hh\:mm\:ss\.fff");
     private static TimeSpan? ParseOptionalTime(string? text, string field)
     {
         if (string.IsNullOrWhiteSpace(text)) return null;

@@ -100,12 +100,15 @@ public sealed class JobConversionOptions
     public int Quality { get; set; } = 22;
     public int AudioBitrate { get; set; } = 192;
     public bool UseHardwareAcceleration { get; set; } = true;
+    public string PreferredHardwareEncoder { get; set; } = "Auto";
     public bool PreserveMetadata { get; set; } = true;
     public bool PreserveAllTracks { get; set; } = true;
     public HdrHandling HdrHandling { get; set; }
     public EncodingRateMode RateMode { get; set; }
     public int VideoBitrateKbps { get; set; } = 4000;
     public int TargetSizeMb { get; set; } = 700;
+    public double TargetSizeTolerancePercent { get; set; } = 5;
+    public int TargetSizeMaximumAttempts { get; set; } = 3;
     public bool TwoPass { get; set; }
 
     public static JobConversionOptions From(ConversionSettings settings) => new()
@@ -117,12 +120,15 @@ public sealed class JobConversionOptions
         Quality = settings.Quality,
         AudioBitrate = settings.AudioBitrate,
         UseHardwareAcceleration = settings.UseHardwareAcceleration,
+        PreferredHardwareEncoder = settings.PreferredHardwareEncoder,
         PreserveMetadata = settings.PreserveMetadata,
         PreserveAllTracks = settings.PreserveAllTracks,
         HdrHandling = settings.HdrHandling,
         RateMode = settings.RateMode,
         VideoBitrateKbps = settings.VideoBitrateKbps,
         TargetSizeMb = settings.TargetSizeMb,
+        TargetSizeTolerancePercent = settings.TargetSizeTolerancePercent,
+        TargetSizeMaximumAttempts = settings.TargetSizeMaximumAttempts,
         TwoPass = settings.TwoPass
     };
 
@@ -135,12 +141,15 @@ public sealed class JobConversionOptions
         Quality = Quality,
         AudioBitrate = AudioBitrate,
         UseHardwareAcceleration = UseHardwareAcceleration,
+        PreferredHardwareEncoder = PreferredHardwareEncoder,
         PreserveMetadata = PreserveMetadata,
         PreserveAllTracks = PreserveAllTracks,
         HdrHandling = HdrHandling,
         RateMode = RateMode,
         VideoBitrateKbps = VideoBitrateKbps,
         TargetSizeMb = TargetSizeMb,
+        TargetSizeTolerancePercent = TargetSizeTolerancePercent,
+        TargetSizeMaximumAttempts = TargetSizeMaximumAttempts,
         TwoPass = TwoPass,
         JoinFiles = false,
         JoinStrategy = joinStrategy

@@ -141,25 +141,29 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (_isConverting || _onlineDownloadCancellation != null || _discImportCancellation != null)
+        bool stopRunningWork = _isConverting || _onlineDownloadCancellation != null || _discImportCancellation != null;
+        if (stopRunningWork)
         {
             if (MessageBox.Show(this, T("A conversion, online download, or disc import is still running. Stop it and close the application?"), T("Work in progress"), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
             {
                 e.Cancel = true;
                 return;
             }
-
-            _conversionCancellation?.Cancel();
-            _conversionService.CancelActive();
-            _onlineDownloadCancellation?.Cancel();
-            _onlineMediaService.CancelActive();
-            _discImportCancellation?.Cancel();
         }
 
         if (ShowInTaskbar && !ConfirmDiscardOrSaveCurrentProject())
         {
             e.Cancel = true;
             return;
+        }
+
+        if (stopRunningWork)
+        {
+            _conversionCancellation?.Cancel();
+            _conversionService.CancelActive();
+            _onlineDownloadCancellation?.Cancel();
+            _onlineMediaService.CancelActive();
+            _discImportCancellation?.Cancel();
         }
 
         e.Cancel = true;
