@@ -800,7 +800,7 @@ public static class ProjectService
     }
 
     private static void ValidateText(string? value, string field, bool allowEmpty,
-        int maximumLength = 512)
+        int maximumLength = MaximumTextLength)
     {
         if (!allowEmpty && string.IsNullOrWhiteSpace(value))
             throw new InvalidDataException("The " + field + " is missing.");
