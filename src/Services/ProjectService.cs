@@ -349,8 +349,8 @@ public static class ProjectService
             throw new InvalidDataException("The disc source root must be absolute.");
         if (!Enum.IsDefined(saved.Kind))
             throw new InvalidDataException("The project contains an unsupported disc source kind.");
-        ValidateText(saved.TitleId, "disc title ID", false, MaximumTracksPerType);
-        ValidateText(saved.DisplayName, "disc title name", false, MaximumTracksPerType);
+        ValidateText(saved.TitleId, "disc title ID", false, 256);
+        ValidateText(saved.DisplayName, "disc title name", false, 256);
         if (saved.Duration <= TimeSpan.Zero)
             throw new InvalidDataException("The disc title duration must be positive.");
         if (saved.Segments is null || saved.Segments.Count == 0 ||
@@ -366,7 +366,7 @@ public static class ProjectService
         {
             if (segment is null || segment.Extents is null || segment.Extents.Count == 0)
                 throw new InvalidDataException("A disc title segment has no extents.");
-            ValidateText(segment.SourceId, "disc segment source ID", false, MaximumTracksPerType);
+            ValidateText(segment.SourceId, "disc segment source ID", false, 256);
             if (segment.Index < 0 || segment.Angle < 1 ||
                 segment.InPoint < TimeSpan.Zero ||
                 segment.OutPoint <= segment.InPoint || segment.Duration <= TimeSpan.Zero)
@@ -391,7 +391,7 @@ public static class ProjectService
             if (chapter is null || chapter.Number < 0 || chapter.Start < TimeSpan.Zero ||
                 chapter.End <= chapter.Start)
                 throw new InvalidDataException("A disc title chapter contains invalid timing data.");
-            ValidateText(chapter.Name, "disc chapter name", true, MaximumTracksPerType);
+            ValidateText(chapter.Name, "disc chapter name", true, 256);
         }
         foreach (var track in saved.Tracks)
         {
@@ -452,7 +452,7 @@ public static class ProjectService
         ValidateText(source.Url, "online source address", false, 4096);
         OnlineInputSource.CanonicalizeUrl(source.Url);
         ValidateText(source.Title, "online source title", false, 1024);
-        ValidateText(source.MediaId, "online media identifier", true, MaximumTracksPerType);
+        ValidateText(source.MediaId, "online media identifier", true, 256);
         ValidateText(source.InputFormatDescription, "online input format", true, 1024);
         ValidateText(source.VideoCodec, "online video codec", false, 128);
         ValidateText(source.AudioCodec, "online audio codec", false, 128);
@@ -665,7 +665,7 @@ public static class ProjectService
                 throw new InvalidDataException("The project contains a duplicate media or disc-title identity.");
             ValidateOptionalPath(item.SubtitlePath, "subtitle");
             ValidateText(item.SubtitleLanguage, "subtitle language", false, 32);
-            ValidateText(item.SubtitleTitle, "subtitle title", true, MaximumTracksPerType);
+            ValidateText(item.SubtitleTitle, "subtitle title", true, 256);
             ValidateOptionalPath(item.WatermarkPath, "watermark");
             if (!Enum.IsDefined(item.Rotation) || !Enum.IsDefined(item.WatermarkPlacement))
                 throw new InvalidDataException(
@@ -710,7 +710,7 @@ public static class ProjectService
             {
                 if (track is null) throw new InvalidDataException("The project contains a null track.");
                 ValidateText(track.Language, "track language", true, 32);
-                ValidateText(track.Title, "track title", true, MaximumTracksPerType);
+                ValidateText(track.Title, "track title", true, 256);
             }
             if (item.Segments.Count > MaximumSegmentsPerItem)
                 throw new InvalidDataException(
@@ -732,7 +732,7 @@ public static class ProjectService
             foreach (var chapter in item.Chapters)
             {
                 if (chapter is null) throw new InvalidDataException("The project contains a null chapter.");
-                ValidateText(chapter.Title, "chapter title", true, MaximumTracksPerType);
+                ValidateText(chapter.Title, "chapter title", true, 256);
                 if (chapter.Start < TimeSpan.Zero || chapter.End <= chapter.Start)
                     throw new InvalidDataException("Every chapter must have a non-negative start and a later end.");
             }
