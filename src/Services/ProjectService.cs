@@ -972,7 +972,7 @@ public static class ProjectService
         IReadOnlyList<VideoProjectTrack>? saved)
     {
         if (saved is null || saved.Count == 0) return;
-        for (int index = Math.Min(target.Count, saved.Count), i = 0; i < index; i++)
+        for (int count = Math.Min(target.Count, saved.Count), i = 0; i < count; i++)
         {
             var track = saved[i];
 
