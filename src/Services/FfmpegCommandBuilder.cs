@@ -1274,9 +1274,9 @@ public static partial class FfmpegCommandBuilder
         TimeSpan expectedDuration,
         string effectiveEncoder,
         ConversionSettings settings,
-        IReadOnlyList<string>? AuxiliaryPaths = null,
-        StreamManifest? ExpectedManifest = null,
-        string? DecisionNote = null)
+        IReadOnlyList<string>? auxiliaryPaths = null,
+        StreamManifest? expectedManifest = null,
+        string? decisionNote = null)
     {
         TargetSizePlan? sizePlan = null;
         IReadOnlyList<string>? firstPassArguments = null;
@@ -1314,9 +1314,9 @@ public static partial class FfmpegCommandBuilder
             effectiveEncoder,
             firstPassArguments,
             passLogPrefix,
-            AuxiliaryPaths,
-            ExpectedManifest,
-            DecisionNote,
+            auxiliaryPaths,
+            expectedManifest,
+            decisionNote,
             sizePlan);
     }
 
