@@ -87,8 +87,8 @@ internal static class DiscSourceDvdParser
             throw new DiscSourceException(DiscSourceErrorCode.MissingMedia, $"No title-domain VOB files were found for VTS {vtsNumber:D2}.", videoTs);
         uint ptt = DiscSourceUtilities.U32(data, 0xC8), pgci = DiscSourceUtilities.U32(data, 0xCC);
         if (ptt == 0 || pgci == 0) throw new InvalidDataException("DVD VTS control tables are missing.");
-        var titleParts = ReadPartOfTitleTable(data, checked((int)ptt * 2048));
-        var chains = ReadProgramChains(data, checked((int)pgci * 2048));
+        var titleParts = ReadPartOfTitleTable(data, checked((int)ptt * DiscSourceUtilities.DvdSectorSize));
+        var chains = ReadProgramChains(data, checked((int)pgci * DiscSourceUtilities.DvdSectorSize));
         var tracks = ReadTitleSetTracks(data);
         return new DvdTitleSet(vtsNumber, ifoPath, titleParts, chains, tracks, vobParts);
     }
@@ -97,7 +97,7 @@ internal static class DiscSourceDvdParser
     {
         uint sector = DiscSourceUtilities.U32(manager, 0xC4);
         if (sector == 0) throw new InvalidDataException("DVD title search table is missing.");
-        int table = checked((int)sector * 2048);
+        int table = checked((int)sector * DiscSourceUtilities.DvdSectorSize);
         DiscSourceUtilities.Ensure(manager, table, 8);
         ushort titleCount = DiscSourceUtilities.U16(manager, table);
         if (titleCount > 99) throw new InvalidDataException("DVD title count exceeds the DVD-Video limit.");
@@ -304,15 +304,15 @@ internal static class DiscSourceDvdParser
         {
             if (cell.LastSector < part.StartSector || cell.FirstSector > part.LastSector) continue;
             uint readStart = Math.Max(cell.FirstSector, part.StartSector), readEnd = Math.Min(cell.LastSector, part.LastSector);
-            long offset = checked((long)(readStart - part.StartSector) * 2048L);
-            long length = checked((long)(readEnd - readStart + 1) * 2048L);
+            long offset = checked((long)(readStart - part.StartSector) * DiscSourceUtilities.DvdSectorSize);
+            long length = checked((long)(readEnd - readStart + 1) * DiscSourceUtilities.DvdSectorSize);
             long available = part.ByteLength - offset;
             if (available <= 0) continue;
             result.Add(new DiscSourceFileExtent(DiscSourceUtilities.RequireSafeFile(root, part.Path), offset, Math.Min(length, available)));
         }
-        long declaredBytes = checked(cell.LastSector - cell.FirstSector + 1L) * 2048L;
+        long declaredBytes = checked(cell.LastSector - cell.FirstSector + 1L) * DiscSourceUtilities.DvdSectorSize;
         long mappedBytes = result.Sum(extent => extent.ByteLength);
-        if (result.Count == 0 || mappedBytes < declaredBytes - 2047L)
+        if (result.Count == 0 || mappedBytes < declaredBytes - (DiscSourceUtilities.DvdSectorSize - 1))
             throw new DiscSourceException(DiscSourceErrorCode.MissingMedia, "A DVD cell sector range extends beyond the available title-domain VOB files.", root);
         return new ReadOnlyCollection<DiscSourceFileExtent>(result);
     }
@@ -335,7 +335,7 @@ internal static class DiscSourceDvdParser
             string safe = DiscSourceUtilities.RequireSafeFile(videoTs, file);
             long length = new FileInfo(safe).Length;
             if (length <= 0) continue;
-            uint sectors = checked((uint)((length + 2047) / 2048));
+            uint sectors = checked((uint)((length + DiscSourceUtilities.DvdSectorSize - 1) / DiscSourceUtilities.DvdSectorSize));
             result.Add(new DvdVobPart(number, safe, start, sectors, length));
             start = checked(start + sectors);
         }
