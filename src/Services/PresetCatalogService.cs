@@ -382,7 +382,7 @@ public sealed class PresetCatalogService
 
     private sealed class PreferencesDocument
     {
-        public int Schema { get; set; } = 1;
+        public int Schema { get; set; } = SchemaVersion;
         public List<string> Favorites { get; set; } = [];
         public List<RecentEntry> Recent { get; set; } = [];
     }
