@@ -80,8 +80,7 @@ public sealed class BluRayAuthoringService
         diagnostics.AppendLine($"Local staging root length: {work.Path.Length}");
         try
         {
-            var durationTicks = titles.Sum(title => Math.Max(1L, title.Duration.Ticks));
-            var totalDuration = TimeSpan.FromTicks(durationTicks);
+            var totalDuration = TimeSpan.FromTicks(titles.Sum(title => Math.Max(1L, title.Duration.Ticks)));
             var bitrate = ResolveVideoBitrate(options, totalDuration);
             diagnostics.AppendLine($"Requested video bitrate: {bitrate} kbps");
             var encodedDirectory = Path.Combine(work.Path, "t");

@@ -101,8 +101,7 @@ internal static class DiscSourceBluRayParser
         int playlistEnd = checked(playlistAddress + 4 + playlistLength);
         if (playlistEnd > data.Length || playlistEnd < playlistAddress + 10)
         {
-            int advertised = checked((int)DiscSourceUtilities.U32(data, playlistAddress));
-            throw new InvalidDataException($"MPLS playlist section has an invalid length (address={playlistAddress}, length={advertised}, file={data.Length}, mark={playlistMarkAddress}).");
+            throw new InvalidDataException($"MPLS playlist section has an invalid length (address={playlistAddress}, length={playlistLength}, file={data.Length}, mark={playlistMarkAddress}).");
         }
         ushort playItemCount = DiscSourceUtilities.U16(data, playlistAddress + 6);
         if (playItemCount == 0) throw new EmptyPlaylistException();

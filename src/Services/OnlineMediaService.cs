@@ -273,8 +273,7 @@ public sealed partial class OnlineMediaService
                 catch { }
             }
             lock (_processLock) if (_activeProcess == process) _activeProcess = null;
-            var cleanup = await CleanupTemporaryDirectoryAsync(ownedTemporaryDirectory);
-            LastCleanupResult = cleanup;
+            LastCleanupResult = await CleanupTemporaryDirectoryAsync(ownedTemporaryDirectory);
             if (LastCleanupResult.Succeeded) UnregisterCleanupPath(temporaryDirectory);
         }
     }
