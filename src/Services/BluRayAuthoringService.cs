@@ -387,10 +387,10 @@ public sealed class BluRayAuthoringService
 
     private static int ResolveVideoBitrate(BluRayAuthoringOptions options, TimeSpan duration)
     {
-        var minimum = options.Quality switch { BluRayQuality.High => 25000, BluRayQuality.Standard => 15000, _ => 0 };
+        var fixedRate = options.Quality switch { BluRayQuality.High => 25000, BluRayQuality.Standard => 15000, _ => 0 };
         var capacity = options.Capacity == BluRayCapacity.Bd50 ? 46_600_000_000.0 : 23_300_000_000.0;
         var available = duration.TotalSeconds <= 0 ? 20000 : (int)Math.Floor(capacity * 8 * 0.94 / duration.TotalSeconds / 1000 - 640);
-        var bitrate = minimum == 0 ? Math.Clamp(available, 5000, 25000) : minimum;
+        var bitrate = fixedRate == 0 ? Math.Clamp(available, 5000, 25000) : fixedRate;
         if (duration.TotalSeconds * (bitrate + 640) * 1000 / 8 > capacity * .98)
         {
             throw new InvalidOperationException(T("The selected quality will not fit this Blu-ray capacity. Choose Automatic, Standard, or dual layer."));

@@ -226,7 +226,7 @@ internal static class DiscSourceBluRayParser
                 };
                 string? language = null;
                 if (languageOffset >= 0 && attributesLength >= languageOffset + 3)
-                    language = Language3(data.Slice(attributes + languageOffset, 3));
+                    language = ThreeLetterLanguage(data.Slice(attributes + languageOffset, 3));
                 int? channels = null;
                 int? sampleRate = null;
                 if (kinds[kindIndex] == DiscSourceTrackKind.Audio && attributesLength >= 2)
@@ -347,7 +347,7 @@ internal static class DiscSourceBluRayParser
         return result;
     }
 
-    private static string Language3(ReadOnlySpan<byte> value)
+    private static string ThreeLetterLanguage(ReadOnlySpan<byte> value)
     {
         if (value.Length != 3) return "und";
         for (int index = 0; index < value.Length; index++)

@@ -107,8 +107,8 @@ internal static class DiscSourceDvdParser
         List<DvdGlobalTitle> result = new(titleCount);
         for (int index = 0; index < titleCount; index++)
         {
-            int values = table + 8 + index * 12;
-            var item = new DvdGlobalTitle(index + 1, manager[values], Math.Max(1, (int)manager[values + 1]), DiscSourceUtilities.U16(manager, values + 2), manager[values + 6], manager[values + 7]);
+            int entry = table + 8 + index * 12;
+            var item = new DvdGlobalTitle(index + 1, manager[entry], Math.Max(1, (int)manager[entry + 1]), DiscSourceUtilities.U16(manager, entry + 2), manager[entry + 6], manager[entry + 7]);
             if (item.VtsNumber == 0 || item.VtsTitleNumber == 0) throw new InvalidDataException("DVD title table references title set zero.");
             result.Add(item);
         }
@@ -159,8 +159,8 @@ internal static class DiscSourceDvdParser
         Dictionary<int, DvdProgramChain> result = [];
         for (int index = 0; index < count; index++)
         {
-            int values = table + 8 + index * 8;
-            uint pgcOffset = DiscSourceUtilities.U32(data, values + 4);
+            int entry = table + 8 + index * 8;
+            uint pgcOffset = DiscSourceUtilities.U32(data, entry + 4);
             int pgc = checked(table + (int)pgcOffset);
             if (pgc < table + 8 + count * 8 || pgc >= tableEnd) throw new InvalidDataException("DVD PGC offset is outside its table.");
             result[index + 1] = ReadProgramChain(data, pgc, tableEnd);
@@ -219,7 +219,7 @@ internal static class DiscSourceDvdParser
             int offset = 0x204 + index * 8;
             DiscSourceUtilities.Ensure(data, offset, 8);
             string codec = (data[offset] >> 5 & 0x07) switch { 0 => "ac3", 2 => "mp1", 3 => "mp2", 4 => "pcm-dvd", 6 => "dts", _ => "dvd-audio" };
-            string? language = Language2(data[offset + 2], data[offset + 3]);
+            string? language = TwoLetterLanguage(data[offset + 2], data[offset + 3]);
             int streamIdBase = codec switch { "dts" => 0x88, "pcm-dvd" => 0xA0, "mp1" or "mp2" => 0xC0, _ => 0x80 };
             result.Add(new DiscSourceTrack(DiscSourceTrackKind.Audio, index, streamIdBase + index, codec, language, index == 0, false, false, (data[offset + 1] & 7) + 1, null));
         }
@@ -228,7 +228,7 @@ internal static class DiscSourceDvdParser
         {
             int offset = 0x256 + index * 6;
             DiscSourceUtilities.Ensure(data, offset, 6);
-            string? language = Language2(data[offset + 2], data[offset + 3]);
+            string? language = TwoLetterLanguage(data[offset + 2], data[offset + 3]);
             result.Add(new DiscSourceTrack(DiscSourceTrackKind.Subtitle, index, 0x20 + index, "dvd_subtitle", language, false, data[offset + 5] == 9, false, null, null));
         }
         return new ReadOnlyCollection<DiscSourceTrack>(result);
@@ -357,7 +357,7 @@ internal static class DiscSourceDvdParser
         return result;
     }
 
-    private static string? Language2(byte first, byte second) => char.IsAsciiLetter((char)first) && char.IsAsciiLetter((char)second)
+    private static string? TwoLetterLanguage(byte first, byte second) => char.IsAsciiLetter((char)first) && char.IsAsciiLetter((char)second)
         ? DiscSourceUtilities.NormalizeLanguage(Encoding.ASCII.GetString([first, second])) : "und";
 
     private static void RequireMagic(ReadOnlySpan<byte> data, string expected, string path)

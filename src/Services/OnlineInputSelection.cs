@@ -103,7 +103,7 @@ public static class OnlineInputSelection
                 var video = rules.AudioOnly
                     ? null
                     : preferredLimited.LastOrDefault() ?? limitedVideos.LastOrDefault();
-                var media2 = media;
+                var mediaForAudio = media;
                 var standaloneAudio = media.Formats.Where(format => format.HasAudio && !format.HasVideo).ToArray();
                 if (rules.AudioOnly && standaloneAudio.Length == 0)
                 {
@@ -115,9 +115,9 @@ public static class OnlineInputSelection
                     .ToArray();
                 if (preferredAudio.Length != 0)
                 {
-                    media2 = media with { Formats = preferredAudio };
+                    mediaForAudio = media with { Formats = preferredAudio };
                 }
-                var audio = SelectAudio(media2, video, rules.AudioOnly, null, null);
+                var audio = SelectAudio(mediaForAudio, video, rules.AudioOnly, null, null);
                 if (!rules.AudioOnly && video is null)
                 {
                     throw new InvalidDataException(LocalizationService.Current.Text(
