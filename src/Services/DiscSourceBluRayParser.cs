@@ -101,8 +101,7 @@ internal static class DiscSourceBluRayParser
         int playlistEnd = checked(playlistAddress + 4 + playlistLength);
         if (playlistEnd > data.Length || playlistEnd < playlistAddress + 10)
         {
-            int advertised = checked((int)DiscSourceUtilities.U32(data, playlistAddress));
-            throw new InvalidDataException($"MPLS playlist section has an invalid length (address={playlistAddress}, length={advertised}, file={data.Length}, mark={playlistMarkAddress}).");
+            throw new InvalidDataException($"MPLS playlist section has an invalid length (address={playlistAddress}, length={playlistLength}, file={data.Length}, mark={playlistMarkAddress}).");
         }
         ushort playItemCount = DiscSourceUtilities.U16(data, playlistAddress + 6);
         if (playItemCount == 0) throw new EmptyPlaylistException();
@@ -227,7 +226,7 @@ internal static class DiscSourceBluRayParser
                 };
                 string? language = null;
                 if (languageOffset >= 0 && attributesLength >= languageOffset + 3)
-                    language = Language3(data.Slice(attributes + languageOffset, 3));
+                    language = ThreeLetterLanguage(data.Slice(attributes + languageOffset, 3));
                 int? channels = null;
                 int? sampleRate = null;
                 if (kinds[kindIndex] == DiscSourceTrackKind.Audio && attributesLength >= 2)
@@ -348,7 +347,7 @@ internal static class DiscSourceBluRayParser
         return result;
     }
 
-    private static string Language3(ReadOnlySpan<byte> value)
+    private static string ThreeLetterLanguage(ReadOnlySpan<byte> value)
     {
         if (value.Length != 3) return "und";
         for (int index = 0; index < value.Length; index++)

@@ -87,8 +87,8 @@ internal static class DiscSourceDvdParser
             throw new DiscSourceException(DiscSourceErrorCode.MissingMedia, $"No title-domain VOB files were found for VTS {vtsNumber:D2}.", videoTs);
         uint ptt = DiscSourceUtilities.U32(data, 0xC8), pgci = DiscSourceUtilities.U32(data, 0xCC);
         if (ptt == 0 || pgci == 0) throw new InvalidDataException("DVD VTS control tables are missing.");
-        var titleParts = ReadPartOfTitleTable(data, checked((int)ptt * 2048));
-        var chains = ReadProgramChains(data, checked((int)pgci * 2048));
+        var titleParts = ReadPartOfTitleTable(data, checked((int)ptt * DiscSourceUtilities.DvdSectorSize));
+        var chains = ReadProgramChains(data, checked((int)pgci * DiscSourceUtilities.DvdSectorSize));
         var tracks = ReadTitleSetTracks(data);
         return new DvdTitleSet(vtsNumber, ifoPath, titleParts, chains, tracks, vobParts);
     }
@@ -97,7 +97,7 @@ internal static class DiscSourceDvdParser
     {
         uint sector = DiscSourceUtilities.U32(manager, 0xC4);
         if (sector == 0) throw new InvalidDataException("DVD title search table is missing.");
-        int table = checked((int)sector * 2048);
+        int table = checked((int)sector * DiscSourceUtilities.DvdSectorSize);
         DiscSourceUtilities.Ensure(manager, table, 8);
         ushort titleCount = DiscSourceUtilities.U16(manager, table);
         if (titleCount > 99) throw new InvalidDataException("DVD title count exceeds the DVD-Video limit.");
@@ -107,8 +107,8 @@ internal static class DiscSourceDvdParser
         List<DvdGlobalTitle> result = new(titleCount);
         for (int index = 0; index < titleCount; index++)
         {
-            int values = table + 8 + index * 12;
-            var item = new DvdGlobalTitle(index + 1, manager[values], Math.Max(1, (int)manager[values + 1]), DiscSourceUtilities.U16(manager, values + 2), manager[values + 6], manager[values + 7]);
+            int entry = table + 8 + index * 12;
+            var item = new DvdGlobalTitle(index + 1, manager[entry], Math.Max(1, (int)manager[entry + 1]), DiscSourceUtilities.U16(manager, entry + 2), manager[entry + 6], manager[entry + 7]);
             if (item.VtsNumber == 0 || item.VtsTitleNumber == 0) throw new InvalidDataException("DVD title table references title set zero.");
             result.Add(item);
         }
@@ -159,8 +159,8 @@ internal static class DiscSourceDvdParser
         Dictionary<int, DvdProgramChain> result = [];
         for (int index = 0; index < count; index++)
         {
-            int values = table + 8 + index * 8;
-            uint pgcOffset = DiscSourceUtilities.U32(data, values + 4);
+            int entry = table + 8 + index * 8;
+            uint pgcOffset = DiscSourceUtilities.U32(data, entry + 4);
             int pgc = checked(table + (int)pgcOffset);
             if (pgc < table + 8 + count * 8 || pgc >= tableEnd) throw new InvalidDataException("DVD PGC offset is outside its table.");
             result[index + 1] = ReadProgramChain(data, pgc, tableEnd);
@@ -219,7 +219,7 @@ internal static class DiscSourceDvdParser
             int offset = 0x204 + index * 8;
             DiscSourceUtilities.Ensure(data, offset, 8);
             string codec = (data[offset] >> 5 & 0x07) switch { 0 => "ac3", 2 => "mp1", 3 => "mp2", 4 => "pcm-dvd", 6 => "dts", _ => "dvd-audio" };
-            string? language = Language2(data[offset + 2], data[offset + 3]);
+            string? language = TwoLetterLanguage(data[offset + 2], data[offset + 3]);
             int streamIdBase = codec switch { "dts" => 0x88, "pcm-dvd" => 0xA0, "mp1" or "mp2" => 0xC0, _ => 0x80 };
             result.Add(new DiscSourceTrack(DiscSourceTrackKind.Audio, index, streamIdBase + index, codec, language, index == 0, false, false, (data[offset + 1] & 7) + 1, null));
         }
@@ -228,7 +228,7 @@ internal static class DiscSourceDvdParser
         {
             int offset = 0x256 + index * 6;
             DiscSourceUtilities.Ensure(data, offset, 6);
-            string? language = Language2(data[offset + 2], data[offset + 3]);
+            string? language = TwoLetterLanguage(data[offset + 2], data[offset + 3]);
             result.Add(new DiscSourceTrack(DiscSourceTrackKind.Subtitle, index, 0x20 + index, "dvd_subtitle", language, false, data[offset + 5] == 9, false, null, null));
         }
         return new ReadOnlyCollection<DiscSourceTrack>(result);
@@ -304,15 +304,15 @@ internal static class DiscSourceDvdParser
         {
             if (cell.LastSector < part.StartSector || cell.FirstSector > part.LastSector) continue;
             uint readStart = Math.Max(cell.FirstSector, part.StartSector), readEnd = Math.Min(cell.LastSector, part.LastSector);
-            long offset = checked((long)(readStart - part.StartSector) * 2048L);
-            long length = checked((long)(readEnd - readStart + 1) * 2048L);
+            long offset = checked((long)(readStart - part.StartSector) * DiscSourceUtilities.DvdSectorSize);
+            long length = checked((long)(readEnd - readStart + 1) * DiscSourceUtilities.DvdSectorSize);
             long available = part.ByteLength - offset;
             if (available <= 0) continue;
             result.Add(new DiscSourceFileExtent(DiscSourceUtilities.RequireSafeFile(root, part.Path), offset, Math.Min(length, available)));
         }
-        long declaredBytes = checked(cell.LastSector - cell.FirstSector + 1L) * 2048L;
+        long declaredBytes = checked(cell.LastSector - cell.FirstSector + 1L) * DiscSourceUtilities.DvdSectorSize;
         long mappedBytes = result.Sum(extent => extent.ByteLength);
-        if (result.Count == 0 || mappedBytes < declaredBytes - 2047L)
+        if (result.Count == 0 || mappedBytes < declaredBytes - (DiscSourceUtilities.DvdSectorSize - 1))
             throw new DiscSourceException(DiscSourceErrorCode.MissingMedia, "A DVD cell sector range extends beyond the available title-domain VOB files.", root);
         return new ReadOnlyCollection<DiscSourceFileExtent>(result);
     }
@@ -335,7 +335,7 @@ internal static class DiscSourceDvdParser
             string safe = DiscSourceUtilities.RequireSafeFile(videoTs, file);
             long length = new FileInfo(safe).Length;
             if (length <= 0) continue;
-            uint sectors = checked((uint)((length + 2047) / 2048));
+            uint sectors = checked((uint)((length + DiscSourceUtilities.DvdSectorSize - 1) / DiscSourceUtilities.DvdSectorSize));
             result.Add(new DvdVobPart(number, safe, start, sectors, length));
             start = checked(start + sectors);
         }
@@ -357,7 +357,7 @@ internal static class DiscSourceDvdParser
         return result;
     }
 
-    private static string? Language2(byte first, byte second) => char.IsAsciiLetter((char)first) && char.IsAsciiLetter((char)second)
+    private static string? TwoLetterLanguage(byte first, byte second) => char.IsAsciiLetter((char)first) && char.IsAsciiLetter((char)second)
         ? DiscSourceUtilities.NormalizeLanguage(Encoding.ASCII.GetString([first, second])) : "und";
 
     private static void RequireMagic(ReadOnlySpan<byte> data, string expected, string path)
