@@ -29,7 +29,7 @@ public sealed class ThemeService
         Mode = string.Equals(mode, "Dark", StringComparison.OrdinalIgnoreCase) ? "Dark" : "Light";
         Application.Current.Resources.MergedDictionaries[0] = new ResourceDictionary
         {
-            Source = new Uri($"pack://application:,,,/SyviRio/{Mode}Theme.xaml")
+            Source = new Uri($"pack://application:,,,/{Mode}Theme.xaml")
         };
         ApplyHighContrast();
         ThemeChanged?.Invoke(this, EventArgs.Empty);
