@@ -66,10 +66,10 @@ public partial class WatchFolderWindow : Window
         try
         {
             var input = Path.GetFullPath(InputFolderText.Text.Trim());
-            var out0 = Path.GetFullPath(OutputFolderText.Text.Trim());
+            var output = Path.GetFullPath(OutputFolderText.Text.Trim());
             if (!Directory.Exists(input))
                 throw new DirectoryNotFoundException(T("The input folder does not exist."));
-            Directory.CreateDirectory(out0);
+            Directory.CreateDirectory(output);
 
             _cancellation = new CancellationTokenSource();
             _watcher = new FileSystemWatcher(input) { IncludeSubdirectories = SubfoldersCheck.IsChecked == true, NotifyFilter = NotifyFilters.FileName | NotifyFilters.Size | NotifyFilters.LastWrite, EnableRaisingEvents = true };
@@ -111,7 +111,7 @@ public partial class WatchFolderWindow : Window
     private async void ScanTimer_Tick(object? sender, EventArgs e)
     {
         if (!_running || _paused || _processing) return;
-        var intervalId = (StableSecondsCombo.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString(); if (!int.TryParse(intervalId, out var seconds)) seconds = 10;
+        var stableSecondsTag = (StableSecondsCombo.SelectedItem as System.Windows.Controls.ComboBoxItem)?.Tag?.ToString(); if (!int.TryParse(stableSecondsTag, out var seconds)) seconds = 10;
         foreach (var pending in _pending.ToArray())
         {
             try
