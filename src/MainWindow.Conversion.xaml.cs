@@ -260,7 +260,7 @@ public partial class MainWindow : Window
             {
                 await PrepareOnlineInputsForJoinAsync(_mediaItems.ToList(), _conversionCancellation.Token);
                 var lossless = FfmpegCommandBuilder.EvaluateLosslessJoin(_mediaItems.ToList(), settings);
-                var result = await _conversionService.ConvertJoinedAsync(_mediaItems.ToList(), settings, _hardware!, _conversionCancellation.Token);
+                var result = await _conversionService.ConvertJoinedAsync(_mediaItems.ToList(), settings, _hardware, _conversionCancellation.Token);
                 TryRecordHistory(ConversionHistoryService.Create(_mediaItems.ToList(), settings, result));
                 OverallStatusText.Text = result.Success ? T("Joined {0} file(s)", _mediaItems.Count) : T("Join failed");
                 DetailStatusText.Text = result.Success
@@ -369,7 +369,7 @@ public partial class MainWindow : Window
                 continue;
             }
             var single = new[] { item };
-            var itemResults = await _conversionService.ConvertBatchAsync(single, settings, _hardware!, cancellationToken);
+            var itemResults = await _conversionService.ConvertBatchAsync(single, settings, _hardware, cancellationToken);
             var aggregate = ConversionService.AggregateSegmentResults(item, settings.OutputDirectory, itemResults);
             item.RecordJobResult(aggregate.Success, aggregate.Error, aggregate.DiagnosticLog, isRetry);
             foreach (var result in itemResults)
@@ -493,7 +493,7 @@ public partial class MainWindow : Window
             var sample = await _conversionService.CreatePreviewAsync(
                 _mediaItems,
                 sampleSettings,
-                _hardware!,
+                _hardware,
                 sampleDirectory.Path,
                 progress,
                 sampleCancellation.Token);

@@ -248,7 +248,7 @@ public partial class MainWindow : Window
 
     private static void SelectComboByContent(ComboBox combo, string content, int fallback)
     {
-        var match = combo.Items.Cast<object>().OfType<ComboBoxItem>().FirstOrDefault(x =>
+        var match = combo.Items.OfType<ComboBoxItem>().FirstOrDefault(x =>
             string.Equals(x.Tag?.ToString(), content, StringComparison.OrdinalIgnoreCase)
             || string.Equals(x.Content?.ToString(), content, StringComparison.OrdinalIgnoreCase));
 
