@@ -15,44 +15,43 @@ namespace FreeVideoConverter
         {
             base.OnStartup(e);
 
-            var diagnosticArgs = e.Args;
-            IsDiagnosticMode = diagnosticArgs.FirstOrDefault()?.StartsWith("--", StringComparison.Ordinal) == true;
+            IsDiagnosticMode = e.Args.FirstOrDefault()?.StartsWith("--", StringComparison.Ordinal) == true;
             ThemeService.Current.Initialize();
 
-            if (diagnosticArgs.Length == 1 &&
-                diagnosticArgs[0].Equals("--help", StringComparison.OrdinalIgnoreCase))
+            if (e.Args.Length == 1 &&
+                e.Args[0].Equals("--help", StringComparison.OrdinalIgnoreCase))
             {
                 ShutdownMode = ShutdownMode.OnExplicitShutdown;
                 CliConsole.WriteOut(CliConversionRunner.HelpText);
                 Shutdown(0);
                 return;
             }
-            if (diagnosticArgs.Length == 1 &&
-                diagnosticArgs[0].Equals("--version", StringComparison.OrdinalIgnoreCase))
+            if (e.Args.Length == 1 &&
+                e.Args[0].Equals("--version", StringComparison.OrdinalIgnoreCase))
             {
                 ShutdownMode = ShutdownMode.OnExplicitShutdown;
                 CliConsole.WriteOut("8.1.0");
                 Shutdown(0);
                 return;
             }
-            if (diagnosticArgs.Length == 1 &&
-                diagnosticArgs[0].Equals("--list-presets", StringComparison.OrdinalIgnoreCase))
+            if (e.Args.Length == 1 &&
+                e.Args[0].Equals("--list-presets", StringComparison.OrdinalIgnoreCase))
             {
                 ShutdownMode = ShutdownMode.OnExplicitShutdown;
                 CliConsole.WriteOut(CliConversionRunner.GetPresetCatalogJson());
                 Shutdown(0);
                 return;
             }
-            if (diagnosticArgs.FirstOrDefault()?.Equals("--convert", StringComparison.OrdinalIgnoreCase) == true)
+            if (e.Args.FirstOrDefault()?.Equals("--convert", StringComparison.OrdinalIgnoreCase) == true)
             {
                 ShutdownMode = ShutdownMode.OnExplicitShutdown;
-                Shutdown(await CliConversionRunner.RunAsync(diagnosticArgs));
+                Shutdown(await CliConversionRunner.RunAsync(e.Args));
                 return;
             }
-            if (diagnosticArgs.FirstOrDefault()?.StartsWith("--", StringComparison.Ordinal) == true)
+            if (e.Args.FirstOrDefault()?.StartsWith("--", StringComparison.Ordinal) == true)
             {
                 ShutdownMode = ShutdownMode.OnExplicitShutdown;
-                CliConsole.WriteError($"Unknown command '{diagnosticArgs[0]}'.{Environment.NewLine}{CliConversionRunner.HelpText}");
+                CliConsole.WriteError($"Unknown command '{e.Args[0]}'.{Environment.NewLine}{CliConversionRunner.HelpText}");
                 Shutdown(1);
                 return;
             }
@@ -61,8 +60,8 @@ namespace FreeVideoConverter
             MainWindow = window;
             window.Show();
 
-            if (diagnosticArgs.Length > 0)
-                window.LoadInitialPaths(diagnosticArgs.Where(File.Exists));
+            if (e.Args.Length > 0)
+                window.LoadInitialPaths(e.Args.Where(File.Exists));
         }
 
         protected override void OnExit(ExitEventArgs e)

@@ -441,8 +441,7 @@ public partial class MainWindow : Window
         if (_mediaItems.Count == 0 || _isConverting || PresetCombo.SelectedItem is not ConversionPreset preset)
             return;
 
-        var originalCanJoin = _mediaItems.Count > 1 && preset.CanJoin;
-        var canJoin = _joinMode && originalCanJoin;
+        var canJoin = _joinMode && _mediaItems.Count > 1 && preset.CanJoin;
         var item = _mediaItems[0];
         if (_joinMode && _mediaItems.Count > 0)
         {
