@@ -1056,13 +1056,13 @@ public partial class EditMediaDialog : Window
         Rect frame = GetSourceVideoRenderRect();
         if (frame.IsEmpty) return false;
         // Crop is always measured on the unrotated, non-flipped source.
-        int sourceVisibleWidth = _item.Width - crop.right;
-        int sourceVisibleHeight = _item.Height - crop.bottom;
+        int sourceRight = _item.Width - crop.right;
+        int sourceBottom = _item.Height - crop.bottom;
         _cropSelection = new Rect(
             frame.Left + crop.left * frame.Width / _item.Width,
             frame.Top + crop.top * frame.Height / _item.Height,
-            Math.Max(1, (sourceVisibleWidth - crop.left) * frame.Width / _item.Width),
-            Math.Max(1, (sourceVisibleHeight - crop.top) * frame.Height / _item.Height));
+            Math.Max(1, (sourceRight - crop.left) * frame.Width / _item.Width),
+            Math.Max(1, (sourceBottom - crop.top) * frame.Height / _item.Height));
         UpdateCropDimensionText(crop);
         return true;
     }
