@@ -1020,9 +1020,8 @@ public partial class EditMediaDialog : Window
         Rect frame = GetSourceVideoRenderRect();
         if (frame.IsEmpty) return;
         _cropSelection = FitCenteredAspect(_cropSelection, aspect.Value);
-        (int left, int top, int right, int bottom) = CalculateCropEdges(
-            frame, _cropSelection, _item.Width, _item.Height);
-        SetCropFields((left, top, right, bottom));
+        SetCropFields(CalculateCropEdges(
+            frame, _cropSelection, _item.Width, _item.Height));
         UpdateCropSelectionFromFields(showErrors: false);
         if (_cropModeActive) UpdateCropOverlay();
     }
@@ -1155,9 +1154,8 @@ public partial class EditMediaDialog : Window
         if (next.Width >= 14 && next.Height >= 14)
         {
             _cropSelection = next;
-            (int left, int top, int right, int bottom) = CalculateCropEdges(
-                frame, next, _item.Width, _item.Height);
-            SetCropFields((left, top, right, bottom));
+            SetCropFields(CalculateCropEdges(
+                frame, next, _item.Width, _item.Height));
             UpdateCropOverlay();
         }
         e.Handled = true;
@@ -1172,9 +1170,8 @@ public partial class EditMediaDialog : Window
         Rect frame = GetSourceVideoRenderRect();
         if (!frame.IsEmpty)
         {
-            (int left, int top, int right, int bottom) = CalculateCropEdges(
-                frame, _cropSelection, _item.Width, _item.Height);
-            SetCropFields((left, top, right, bottom));
+            SetCropFields(CalculateCropEdges(
+                frame, _cropSelection, _item.Width, _item.Height));
             UpdateCropSelectionFromFields(showErrors: false);
             UpdateCropOverlay();
         }
