@@ -34,9 +34,9 @@ public partial class BluRayAuthoringDialog : Window
         var titles = items.SelectMany(static item => item.Segments.Count == 0
                 ? [(item.Title, (item.TrimEnd ?? item.Duration) - (item.TrimStart ?? TimeSpan.Zero))]
                 : item.Segments.Select(segment => (
-                    string.IsNullOrWhiteSpace(segment.Name) ? item.Title : segment.Name,
+                    Title: string.IsNullOrWhiteSpace(segment.Name) ? item.Title : segment.Name,
                     segment.Duration)))
-            .Select((item, index) => new { Number = index + 1, item.Item1, Duration = FormatDuration(item.Item2) })
+            .Select((item, index) => new { Number = index + 1, item.Title, Duration = FormatDuration(item.Duration) })
             .ToArray();
         _titleCount = titles.Length;
         TitleList.ItemsSource = titles;

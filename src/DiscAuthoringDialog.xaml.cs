@@ -30,15 +30,15 @@ public partial class DiscAuthoringDialog : Window
         InitializeComponent();
         TitleList.ItemsSource = items
             .SelectMany(item => item.Segments.Count > 0
-                ? item.Segments.Select(segment => ((string, TimeSpan))(
-                    string.IsNullOrWhiteSpace(segment.Name) ? item.Title : segment.Name,
-                    segment.Duration))
-                : new[] { ((string, TimeSpan))(item.Title, (item.TrimEnd ?? item.Duration) - (item.TrimStart ?? TimeSpan.Zero)) })
+                ? item.Segments.Select(segment => (
+                    Title: string.IsNullOrWhiteSpace(segment.Name) ? item.Title : segment.Name,
+                    Duration: segment.Duration))
+                : new[] { (Title: item.Title, Duration: (item.TrimEnd ?? item.Duration) - (item.TrimStart ?? TimeSpan.Zero)) })
             .Select((item, index) => new
             {
                 Number = index + 1,
-                Title = item.Item1,
-                Duration = FormatDuration(item.Item2)
+                Title = item.Title,
+                Duration = FormatDuration(item.Duration)
             })
             .ToArray();
         DiscTitleText.Text = T("My Video DVD");
