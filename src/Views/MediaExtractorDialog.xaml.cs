@@ -542,7 +542,7 @@ public partial class MediaExtractorDialog : Window
     private void ShowError(string message, Exception exception)
     {
         var detail = LocalizeExceptionMessage(exception.Message);
-        if (exception.Data["MediaEngineDiagnostics"] is string diagnostics && !string.IsNullOrWhiteSpace(diagnostics))
+        if (exception.Data[MediaEngineProcess.DiagnosticsKey] is string diagnostics && !string.IsNullOrWhiteSpace(diagnostics))
         {
             detail += Environment.NewLine + Environment.NewLine + diagnostics;
         }
