@@ -32,8 +32,7 @@ public partial class DiscTitlePickerDialog : Window
             throw new ArgumentException("The scan result contains no selectable titles.", nameof(scan));
         }
         foreach (var title in scan.Titles) {
-            var row = new DiscTitleRow(title, OnRowSelectionChanged) { IsSelected = title.IsMainFeature };
-            Rows.Add(row);
+            Rows.Add(new DiscTitleRow(title, OnRowSelectionChanged) { IsSelected = title.IsMainFeature });
         }
         if (!Rows.Any(row => row.IsSelected)) {
             Rows[0].IsSelected = true;
