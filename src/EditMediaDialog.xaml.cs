@@ -1020,9 +1020,8 @@ public partial class EditMediaDialog : Window
         Rect frame = GetSourceVideoRenderRect();
         if (frame.IsEmpty) return;
         _cropSelection = FitCenteredAspect(_cropSelection, aspect.Value);
-        (int left, int top, int right, int bottom) = CalculateCropEdges(
-            frame, _cropSelection, _item.Width, _item.Height);
-        SetCropFields((left, top, right, bottom));
+        SetCropFields(CalculateCropEdges(
+            frame, _cropSelection, _item.Width, _item.Height));
         UpdateCropSelectionFromFields(showErrors: false);
         if (_cropModeActive) UpdateCropOverlay();
     }
@@ -1056,13 +1055,13 @@ public partial class EditMediaDialog : Window
         Rect frame = GetSourceVideoRenderRect();
         if (frame.IsEmpty) return false;
         // Crop is always measured on the unrotated, non-flipped source.
-        int sourceVisibleWidth = _item.Width - crop.Item3;
-        int sourceVisibleHeight = _item.Height - crop.Item4;
+        int sourceRight = _item.Width - crop.right;
+        int sourceBottom = _item.Height - crop.bottom;
         _cropSelection = new Rect(
-            frame.Left + crop.Item1 * frame.Width / _item.Width,
-            frame.Top + crop.Item2 * frame.Height / _item.Height,
-            Math.Max(1, (sourceVisibleWidth - crop.Item1) * frame.Width / _item.Width),
-            Math.Max(1, (sourceVisibleHeight - crop.Item2) * frame.Height / _item.Height));
+            frame.Left + crop.left * frame.Width / _item.Width,
+            frame.Top + crop.top * frame.Height / _item.Height,
+            Math.Max(1, (sourceRight - crop.left) * frame.Width / _item.Width),
+            Math.Max(1, (sourceBottom - crop.top) * frame.Height / _item.Height));
         UpdateCropDimensionText(crop);
         return true;
     }
@@ -1155,9 +1154,8 @@ public partial class EditMediaDialog : Window
         if (next.Width >= 14 && next.Height >= 14)
         {
             _cropSelection = next;
-            (int left, int top, int right, int bottom) = CalculateCropEdges(
-                frame, next, _item.Width, _item.Height);
-            SetCropFields((left, top, right, bottom));
+            SetCropFields(CalculateCropEdges(
+                frame, next, _item.Width, _item.Height));
             UpdateCropOverlay();
         }
         e.Handled = true;
@@ -1172,9 +1170,8 @@ public partial class EditMediaDialog : Window
         Rect frame = GetSourceVideoRenderRect();
         if (!frame.IsEmpty)
         {
-            (int left, int top, int right, int bottom) = CalculateCropEdges(
-                frame, _cropSelection, _item.Width, _item.Height);
-            SetCropFields((left, top, right, bottom));
+            SetCropFields(CalculateCropEdges(
+                frame, _cropSelection, _item.Width, _item.Height));
             UpdateCropSelectionFromFields(showErrors: false);
             UpdateCropOverlay();
         }
