@@ -165,11 +165,11 @@ public partial class MainWindow : Window
                 try
                 {
                     var item = await _probeService.ProbeAsync(path, _lifetime.Token);
-                    return (index, item, (string?)null);
+                    return (index, item, error: (string?)null);
                 }
                 catch (Exception)
                 {
-                    return (index, (MediaItem?)null, T("{0}: This media file could not be read or is unsupported.", Path.GetFileName(path)));
+                    return (index, item: (MediaItem?)null, error: T("{0}: This media file could not be read or is unsupported.", Path.GetFileName(path)));
                 }
                 finally
                 {
@@ -178,7 +178,7 @@ public partial class MainWindow : Window
             }).ToArray();
             foreach (var probe in (await Task.WhenAll(probes)).OrderBy(x => x.index))
             {
-                if (probe.Item2 is { } item)
+                if (probe.item is { } item)
                 {
                     _mediaItems.Add(item);
                     addedItems.Add(item);
@@ -186,7 +186,7 @@ public partial class MainWindow : Window
                 else
                 {
                     _knownPaths.Remove(paths[probe.index]);
-                    failures.Add(probe.Item3 ?? T("{0}: This media file could not be read or is unsupported.", Path.GetFileName(paths[probe.index])));
+                    failures.Add(probe.error ?? T("{0}: This media file could not be read or is unsupported.", Path.GetFileName(paths[probe.index])));
                 }
             }
             OverallStatusText.Text = failures.Count == 0
